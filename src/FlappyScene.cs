@@ -257,4 +257,3 @@ internal sealed class Scene : PixelControl
     }
 }
 
-internal readonly record struct SceneRGB(double R, double G, double B);

@@ -6,8 +6,6 @@ namespace FenneFen;
 
 public enum GamePhase { Ready, Playing, Over }
 
-public enum GameKeyKind { Left, Right, Up, Down, Space, ReturnKey, Delete, Character }
-
 public enum GameSound
 {
     Coin, Point, Jump, Flap, Hit, Lose, Win, Tick, Select, Countdown, Go, Splash, Reel, Munch,

@@ -41,7 +41,7 @@ public enum GuideStep
 
     // After the tabs.
     Camera,
-    Done,
+    Finish,
 }
 
 public static class GuideStepExtensions
@@ -59,6 +59,9 @@ public static class GuideStepExtensions
         public static GuideStep[] Tour => Enum.GetValues<GuideStep>().Where(s => s != GuideStep.Offer).ToArray();
 
         public static GuideStep FirstChat => GuideStep.NewChat;
+
+        // The intro, where the critter says hello.
+        public static GuideStep BuddyArrives => GuideStep.Hello;
 
         public static GuideStep[] InsideSettings =>
             [GuideStep.SettingsCritter, GuideStep.SettingsChat, GuideStep.SettingsSounds, GuideStep.SettingsPremium];
@@ -81,7 +84,7 @@ public static class GuideStepExtensions
     /// </summary>
     extension(GuideStep step)
     {
-        // By this table Camera falls in the Chat phase, while Offer and Done land in Rest.
+        // By this table Camera falls in the Chat phase, while Offer and Finish land in Rest.
         public GuidePhase Phase => step switch
         {
             GuideStep.Hello or GuideStep.Chat => GuidePhase.Pet,
@@ -149,7 +152,7 @@ public static class GuideStepExtensions
         {
             get
             {
-                // Offer isn't in Tour, so IndexOf gives -1 for it and Next is null; Done is last
+                // Offer isn't in Tour, so IndexOf gives -1 for it and Next is null; Finish is last
                 // and also yields null.
                 var all = GuideStep.Tour;
                 var i = Array.IndexOf(all, step);
@@ -165,8 +168,8 @@ public static class GuideStepExtensions
             {
                 var even = step.SkippedByNotNow;
                 // Worked from Chat: every later step up to Trophies is in InsideChat,
-                // Trophies.Next is Camera, which is also skipped, and Camera.Next is Done, so
-                // NotNow from Chat returns Done. A step that skips nothing gets plain Next.
+                // Trophies.Next is Camera, which is also skipped, and Camera.Next is Finish, so
+                // NotNow from Chat returns Finish. A step that skips nothing gets plain Next.
                 var i = step.Next;
                 while (i is { } n && even.Contains(n)) i = n.Next;
                 // Null when the walk runs off the end of the tour.

@@ -9,5 +9,5 @@ namespace FenneFen;
 /// </summary>
 public enum HelpTopic
 {
-    Boop, Pat, Drag, Hold, Spam, Chat, Spin, Quiet
+    Boop, Pat, Drag, Hold, Spam, Chat, Spin, Idle
 }

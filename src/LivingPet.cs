@@ -13,12 +13,6 @@ public enum BuddyMode
     Thrown, Impact, Hurt, Thinking, Talking, Patted, Acting, Exploding, Held
 }
 
-public enum BuddyAct
-{
-    Giggle, Hop, Wink, Stretch, Yawn, LookAround, Hum, Dance, Sneeze, Bounce, Nod, Shrug,
-    Cheese, Appear, Reform, Boing, Flip, Snuggle
-}
-
 public enum BuddyReaction { Perk, Hop, Giggle, Love, No }
 
 public enum BuddySize { Small, Medium, Large }
@@ -39,13 +33,6 @@ public enum FenneFenAnimation
 {
     Boop, Grumpy, Hearts, Hold, Spin, Greet, Bonk, Squish, Fidget, Chat, Sleep, Startle,
     Resize, Variety, Quirks, Watch, Reactions, Explode
-}
-
-public enum AnnoyMove
-{
-    Glare, SideEye, Sigh, Huff, HeadShake, Pout, TapFoot, Stomp, ShakeFist, PuffUp, Tantrum,
-    Steam, FistsUp, EyeRoll, ChinUp, Flinch, TurnAway, Grumble, Swat, DoubleStomp, Lunge,
-    Flail, JumpRage, ShakeAll, Pound, Seethe, Swell, Quake, Brace
 }
 
 public enum SoundEffect
@@ -91,7 +78,5 @@ public enum MoodTier { Happy, Neutral, Sad }
 public enum WallSide { Left, Right, Top, Bottom }
 
 public enum Edge { Leading, Trailing, Top, Bottom }
-
-public enum HelpTopic { Boop, Pat, Drag, Hold, Spam, Chat, Spin, Idle }
 
 public enum ProgressEvent { Thrown, Launched, Hugged, Chatted }

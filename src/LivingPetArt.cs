@@ -60,16 +60,6 @@ public enum Species
     GlitterBallBear, TopHatPenguin, SparklerCat, CometFox, FinaleDragon, Blaze, Shade
 }
 
-/// <summary>
-/// Blaze and Shade also appear in Skin and Species, each at a different number.
-/// </summary>
-public enum DeluxeArt
-{
-    Galaxy, Neon, Crystal, GoldLeaf, Rainbow, Ghost, Glitch, IceCream, Magma, Porcelain, Ninja,
-    MagicalGirl, Samurai, MechaPilot, SpiritKitsune, ShonenHero, Idol, CloudDragon, Oni,
-    Trickster, Phoenix, Blaze, Shade
-}
-
 public enum Outfit
 {
     Flower, Sprout, Beanie, Bow, PartyHat, Cap, BunnyEars, Beret, Headphones, ChefHat,

@@ -109,13 +109,13 @@ public enum BuddyAct
     /// idle pool.
     /// </summary>
     Giggle, Hop, Wink, Stretch, Yawn, LookAround, Hum, Dance, Sneeze, Bounce,
-    Nod, Shrug, Cheese, Appear, Reform, Boing, Flip
+    Nod, Shrug, Cheese, Appear, Reform, Boing, Flip, Snuggle
 }
 
 public static class BuddyActExtensions
 {
     /// <summary>
-    /// Read as BuddyAct.AllCases, this lists all seventeen acts in declaration order.
+    /// Read as BuddyAct.AllCases, this lists all eighteen acts in declaration order.
     /// </summary>
     extension(BuddyAct)
     {
@@ -129,8 +129,8 @@ public static class BuddyActExtensions
     ];
 
     /// <summary>
-    /// Duration names all seventeen acts, so its 0.85 default applies only to integers cast to
-    /// BuddyAct outside the declared members. Hum is the longest at 2.6 seconds.
+    /// Duration names seventeen acts; Snuggle and integers cast to BuddyAct outside the declared
+    /// members take its 0.85 default. Hum is the longest at 2.6 seconds.
     /// </summary>
     extension(BuddyAct act)
     {

@@ -16,8 +16,6 @@ using System.Linq;
 
 namespace FenneFen;
 
-internal readonly record struct SceneRGB(double R, double G, double B);
-
 internal static class JumpGraphics
 {
     public static double Round(double value)

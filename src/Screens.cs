@@ -45,13 +45,7 @@ public enum AnswerEffort { Low, Medium, High }
 /// </summary>
 public enum ResponseLength { Answer, Short, Balanced, Detailed }
 
-public enum ReplyRating { Up, Down }
-
-public enum FeedbackTag { Wrong, MisreadScreen, TooLong, Other }
-
 public enum PageScanFailure { None, NoBrowser, Failed }
-
-public enum TileMark { Correct, Present, Absent }
 
 public enum HubTab { Games, Shop, Pet, Trophies, Premiums }
 
@@ -77,17 +71,6 @@ public enum GuidePause
 public enum GuidePhase { Pet, Chat, Settings, Arcade, Rest }
 
 public enum GuideSettingsRow { Critter, Effort, Sounds, Premium }
-
-public enum GuideStep
-{
-    Hello, Chat, NewChat, Effort, Camera, Settings, SettingsCritter, SettingsChat,
-    SettingsSounds, SettingsPremium, Arcade, Shop, Critters, Feed, Trophies, Finish, Offer
-}
-
-public enum GuideTriggerKind
-{
-    Next, ChatOpens, NewChat, LengthMenu, Camera, SettingsOpens, ArcadeOpens, Tab
-}
 
 public interface ICritterWindow
 {

@@ -25,15 +25,8 @@ public enum CapsuleFreeDraw { Daily, Gift }
 /// </summary>
 public enum CapsuleTier { Common, Rare, Epic, Legendary }
 
-public interface ICapsuleRandom
-{
-    ulong Next();
-}
-
 public enum LimitedMachine { Critters, Accessories }
 
 public enum PremiumPlan { Premium, Lite }
 
 public enum PremiumTier { Free, Lite, Premium }
-
-public enum Treat { Cookie, Apple, Fish, Cake }
