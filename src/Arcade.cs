@@ -2,7 +2,8 @@
  * Arcade is the game's colour palette. Neutral colours and Good/Bad pick a light or dark hex value
  * from the application's current theme variant each time they are read. Accent colours come from
  * the palette of the critter look being shown, cached in lastTheme for reads made off the UI
- * thread. Gold alone is fixed.
+ * thread. Gold alone is fixed. ArcadeTheme tells views when those colours change, and ArcadeFonts
+ * holds the font stacks for text set in real type.
  */
 using System;
 using Avalonia;
@@ -101,4 +102,24 @@ public static class Arcade
     public static Color Tint => Theme.Tint;
     public static Color Good => Dynamic(0x4E8A3E, 0x7DBE68);
     public static Color Bad => Dynamic(0xC8463C, 0xF07A6E);
+}
+
+/// <summary>
+/// Tells the drawn views that the arcade's colours changed (a new critter look or light and dark
+/// mode), so each rebuilds or repaints from the palette as it now is.
+/// </summary>
+public static class ArcadeTheme
+{
+    public static event Action? Changed;
+
+    public static void Refresh() => Changed?.Invoke();
+}
+
+/// <summary>Font stacks for text set in real type beside the pixel font; the first installed wins.</summary>
+public static class ArcadeFonts
+{
+    public static FontFamily Body => new("Inter, Segoe UI, Helvetica Neue, Cantarell, DejaVu Sans, sans-serif");
+    public static FontFamily ArcadeBody => new("Inter, Segoe UI Semibold, Helvetica Neue, DejaVu Sans, sans-serif");
+    public static FontFamily Mono => new("Cascadia Mono, Consolas, Menlo, DejaVu Sans Mono, monospace");
+    public static FontFamily Speech => new("Segoe UI Black, Arial Rounded MT Bold, Helvetica Neue, DejaVu Sans, sans-serif");
 }

@@ -113,7 +113,7 @@ public sealed class BubblesBoard : PixelControl
         // Golden bubbles also get the star icon at their centre, with pixels sized at 16% of r and
         // at least 2.
         if (bubble.Golden)
-            PixelDrawing.DrawPixels(context, PixelIcon.Star.Rows, c, System.Math.Max(2, DeskPx.Snap(r * 0.16, 2)), pixelFor: PixelIconExtensions.ColorFor);
+            PixelDrawing.DrawPixels(context, PixelIcon.Star.Rows, c, System.Math.Max(2, DeskPx.Snap(r * 0.16, 2)), colorFor: PixelIconExtensions.ColorFor);
     }
 
     private void DrawRings(DrawingContext context)

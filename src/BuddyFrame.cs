@@ -12,6 +12,8 @@ namespace FenneFen;
 /// `BuddyFrame`, but no per-frame heap allocation for the render loop to chew on.</summary>
 public record struct BuddyFrame
 {
+    public BuddyFrame() { }
+
     /// <summary>
     /// These initializers run only through new BuddyFrame() or an object initializer.
     /// default(BuddyFrame) and fresh array slots skip them, which leaves reference-typed members

@@ -23,6 +23,8 @@ namespace FenneFen;
 /// </summary>
 public record struct BuddyPose
 {
+    public BuddyPose() { }
+
     /// <summary>Cells the whole body shifts from its resting spot.</summary>
     public int BodyShift { get; set; }
 

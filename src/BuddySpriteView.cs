@@ -167,7 +167,7 @@ public static class PixelPaint
         }
     }
 
-    public static void FillRect(DrawingContext context, Rect rect, Color color)
+    public static void FillRect(this DrawingContext context, Rect rect, Color color)
     {
         // Fully transparent colours draw nothing and never create a brush.
         if (color.A == 0) return;
@@ -178,7 +178,7 @@ public static class PixelPaint
     /// Every Rect with the one color, one brush lookup for all of them rather than one per
     /// rectangle.
     /// </summary>
-    public static void FillRects(DrawingContext context, IEnumerable<Rect> rects, Color color)
+    public static void FillRects(this DrawingContext context, IEnumerable<Rect> rects, Color color)
     {
         if (color.A == 0) return;
         // The brush is looked up once for the whole batch of rectangles.

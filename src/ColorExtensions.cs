@@ -29,6 +29,18 @@ public static class ColorExtensions
 
     public static byte Channel(double value) =>
         (byte)Math.Round(HalfFloat(value) * 255, MidpointRounding.AwayFromZero);
+
+    public static IBrush Brush(this Color color) => PixelPaint.Brush(color);
+}
+
+/// <summary>Color.Rgb, the same as ColorExtensions.Rgb, in the form the Swift code called it.</summary>
+public static class ColorStatics
+{
+    extension(Color)
+    {
+        public static Color Rgb(double red, double green, double blue, double opacity = 1) =>
+            ColorExtensions.Rgb(red, green, blue, opacity);
+    }
 }
 
 /// <summary>
@@ -55,6 +67,25 @@ public static class ArcadeColorExtensions
         ArcadeColor.Tint => Arcade.Tint,
         ArcadeColor.Gold => Arcade.Gold,
         ArcadeColor.Good => Arcade.Good,
+        ArcadeColor.InkFaint => Arcade.Dynamic(0xA8A29A, 0x5E5A55),
+        ArcadeColor.InkDark => Arcade.Dynamic(0x1E1B18, 0xFFFFFF),
+        ArcadeColor.Invert => Arcade.Dynamic(0xFFFFFF, 0x1A1A1A),
+        ArcadeColor.Panel => ColorExtensions.Hex(0xFFFDF8),
+        ArcadeColor.White => ColorExtensions.Hex(0xFFFFFF),
+        ArcadeColor.Cream => ColorExtensions.Hex(0xFFF4D6),
+        ArcadeColor.Red => Arcade.Dynamic(0xD64541, 0xF07A6E),
+        ArcadeColor.Tomato => ColorExtensions.Hex(0xE5553B),
+        ArcadeColor.Ember => ColorExtensions.Hex(0xE07A3B),
+        ArcadeColor.Butter => ColorExtensions.Hex(0xF6D776),
+        ArcadeColor.Emerald => ColorExtensions.Hex(0x2E9E6B),
+        ArcadeColor.Sky => Arcade.Dynamic(0xCFE8F7, 0x28465C),
+        ArcadeColor.LoveInk => ColorExtensions.Hex(0xD94A7A),
+        ArcadeColor.Charcoal => ColorExtensions.Hex(0x3A3A3A),
+        ArcadeColor.Slate500 => ColorExtensions.Hex(0x64748B),
+        ArcadeColor.Slate600 => ColorExtensions.Hex(0x475569),
+        ArcadeColor.Slate800 => ColorExtensions.Hex(0x1E293B),
+        ArcadeColor.SystemLight => ColorExtensions.Hex(0xF2F2F7),
+        ArcadeColor.Bezel => ColorExtensions.Hex(0xC9C3B8),
         _ => Arcade.Bad,
     };
 }

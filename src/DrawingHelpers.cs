@@ -30,7 +30,7 @@ internal static class DrawingHelpers
 	/// One solid rectangle fill. Ignores transparent colours and degenerate
 	/// rects.
 	/// </summary>
-	public static void Fill(this DrawingContext context, Rect rect, Color color)
+	public static void Fill(DrawingContext context, Rect rect, Color color)
 	{
 		if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0)
 		{
@@ -45,7 +45,7 @@ internal static class DrawingHelpers
 	/// fill for the opaque common case, or one non-zero fill of the whole run
 	/// when the colour is translucent so overlapping rectangles composite once.
 	/// </summary>
-	public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+	public static void Fill(DrawingContext context, List<Rect> rects, Color color)
 	{
 		if (color.A == 0 || rects.Count == 0)
 		{
@@ -78,7 +78,7 @@ internal static class DrawingHelpers
 	/// inset by <paramref name="px"/>, an optional light strip along the top
 	/// and an optional dark strip along the bottom.
 	/// </summary>
-	public static void DrawBox(this DrawingContext context, Rect rect, double px,
+	public static void DrawBox(DrawingContext context, Rect rect, double px,
 		Color fill, Color outline, Color? light, Color? dark, bool drop = false)
 	{
 		IBrush outlineBrush = PixelPaint.Brush(outline);

@@ -79,8 +79,8 @@ internal sealed class StackBoard : PixelControl
         // twilight of 0.5 and a sky of (0.255, 0.43, 0.63).
         var miles = session.Camera / 900;
         var twilight = Math.Min(1, miles);
-        var sky = new Rgb(0.45 - 0.39 * twilight, 0.72 - 0.58 * twilight, 0.96 - 0.66 * twilight);
-        var horizon = new Rgb(0.9 - 0.7 * twilight, 0.95 - 0.63 * twilight, 1.0 - 0.58 * twilight);
+        var sky = new SceneRGB(0.45 - 0.39 * twilight, 0.72 - 0.58 * twilight, 0.96 - 0.66 * twilight);
+        var horizon = new SceneRGB(0.9 - 0.7 * twilight, 0.95 - 0.63 * twilight, 1.0 - 0.58 * twilight);
         PixelKit.FillBands(context, new Rect(size), sky, horizon, 6);
         // Stars fade in once twilight passes 0.3 and reach 0.84 opacity at full night.
         if (twilight > 0.3)

@@ -89,7 +89,7 @@ internal sealed class Scene : PixelControl
         if (session.Flash > 0)
         {
             // The white overlay starts at half opacity and fades with Flash.
-            DrawingHelpers.Fill(context, new Rect(size), Colors.White.Opacity(session.Flash * 0.5));
+            PixelKit.Fill(context, new Rect(size), Colors.White.Opacity(session.Flash * 0.5));
         }
     }
 
@@ -97,11 +97,11 @@ internal sealed class Scene : PixelControl
     {
         // The sky overshoots the edges by 10 so the shake never shows a gap, and it blends from
         // deep to pale blue in 5 bands down to the ground.
-        DrawingHelpers.FillBands(context, new Rect(-10, -10, size.Width + 20, session.Ground + 10),
+        PixelKit.FillBands(context, new Rect(-10, -10, size.Width + 20, session.Ground + 10),
             new SceneRGB(0.42, 0.74, 0.96), new SceneRGB(0.86, 0.95, 1.0), 5);
         // The sun is a large warm disc with a smaller, paler one just up and left of its centre.
-        DrawingHelpers.Fill(context, DrawingHelpers.PixelDisc(new Point(544, 64), 24, 24, 4), ColorExtensions.Rgb(1.0, 0.92, 0.6));
-        DrawingHelpers.Fill(context, DrawingHelpers.PixelDisc(new Point(540, 60), 12, 12, 4), ColorExtensions.Rgb(1.0, 0.97, 0.8));
+        PixelKit.Fill(context, PixelKit.PixelDisc(new Point(544, 64), 24, 24, 4), ColorExtensions.Rgb(1.0, 0.92, 0.6));
+        PixelKit.Fill(context, PixelKit.PixelDisc(new Point(540, 60), 12, 12, 4), ColorExtensions.Rgb(1.0, 0.97, 0.8));
         foreach (var cloud in session.Clouds)
         {
             PixelDrawing.DrawPixels(context, FlappyPalette.Cloud, new Point(cloud.X, cloud.Y), cloud.Scale, FlappyPalette.ColorFor);
@@ -122,11 +122,11 @@ internal sealed class Scene : PixelControl
             var angle = (x + offset) / 320 * Math.PI * 2;
             // Heights snap to whole cells for a stepped outline, and each column stands on an
             // extra 30 px base.
-            var height = DrawingHelpers.Round((60 + Math.Sin(angle) * 24 + Math.Sin(angle * 2.7) * 10) / cell) * cell;
+            var height = PixelKit.Round((60 + Math.Sin(angle) * 24 + Math.Sin(angle * 2.7) * 10) / cell) * cell;
             // Each column is 0.5 wider than the step so neighbours overlap and no seams show.
             rects.Add(new Rect(x, session.Ground - height - 30, cell + 0.5, height + 30));
         }
-        DrawingHelpers.Fill(context, rects, far);
+        PixelKit.Fill(context, rects, far);
 
         // Near hills move faster, at 0.35 of Scroll, and repeat every 240 px.
         offset = session.Scroll * 0.35 % 240;
@@ -134,10 +134,10 @@ internal sealed class Scene : PixelControl
         for (var x = -offset; x < size.Width + cell; x += cell)
         {
             var angle = (x + offset) / 240 * Math.PI * 2;
-            var height = DrawingHelpers.Round((30 + Math.Sin(angle) * 14 + Math.Cos(angle * 3) * 6) / cell) * cell;
+            var height = PixelKit.Round((30 + Math.Sin(angle) * 14 + Math.Cos(angle * 3) * 6) / cell) * cell;
             front.Add(new Rect(x, session.Ground - height, cell + 0.5, height));
         }
-        DrawingHelpers.Fill(context, front, near);
+        PixelKit.Fill(context, front, near);
     }
 
     private void DrawPipes(DrawingContext context)
@@ -161,11 +161,11 @@ internal sealed class Scene : PixelControl
         // The whole rect is filled with the outline colour first; the stripes then cover it 4 px
         // in from each side, leaving a dark border.
         var shaft = new Rect(rect.X + 4, rect.Y, rect.Width - 8, rect.Height);
-        DrawingHelpers.Fill(context, rect, FlappyPalette.Outline);
+        PixelKit.Fill(context, rect, FlappyPalette.Outline);
         var slice = shaft.Width / colors.Length;
         for (var index = 0; index < colors.Length; index++)
         {
-            DrawingHelpers.Fill(context, new Rect(shaft.Left + index * slice, shaft.Top, slice + 0.5, shaft.Height), colors[index]);
+            PixelKit.Fill(context, new Rect(shaft.Left + index * slice, shaft.Top, slice + 0.5, shaft.Height), colors[index]);
         }
     }
 
@@ -173,24 +173,24 @@ internal sealed class Scene : PixelControl
     {
         // Caps stick out 6 px past the shaft on each side.
         var outline = new Rect(x - 6, y, session.PipeWidth + 12, 22);
-        DrawingHelpers.Fill(context, outline, FlappyPalette.Outline);
+        PixelKit.Fill(context, outline, FlappyPalette.Outline);
         var face = outline.Deflate(3);
         var colors = FlappyPalette.PipeShaft;
         var slice = face.Width / colors.Length;
         for (var index = 0; index < colors.Length; index++)
         {
-            DrawingHelpers.Fill(context, new Rect(face.Left + index * slice, face.Top, slice + 0.5, face.Height), colors[index]);
+            PixelKit.Fill(context, new Rect(face.Left + index * slice, face.Top, slice + 0.5, face.Height), colors[index]);
         }
         // A faint 3 px highlight along the cap's top.
-        DrawingHelpers.Fill(context, new Rect(face.Left, face.Top, face.Width, 3), Colors.White.Opacity(0.25));
+        PixelKit.Fill(context, new Rect(face.Left, face.Top, face.Width, 3), Colors.White.Opacity(0.25));
     }
 
     private void DrawGround(DrawingContext context, Size size)
     {
         var top = session.Ground;
-        DrawingHelpers.Fill(context, new Rect(-10, top, size.Width + 20, size.Height - top + 10), ColorExtensions.Rgb(0.87, 0.76, 0.50));
-        DrawingHelpers.Fill(context, new Rect(-10, top, size.Width + 20, 12), ColorExtensions.Rgb(0.42, 0.74, 0.30));
-        DrawingHelpers.Fill(context, new Rect(-10, top + 12, size.Width + 20, 3), ColorExtensions.Rgb(0.30, 0.55, 0.22));
+        PixelKit.Fill(context, new Rect(-10, top, size.Width + 20, size.Height - top + 10), ColorExtensions.Rgb(0.87, 0.76, 0.50));
+        PixelKit.Fill(context, new Rect(-10, top, size.Width + 20, 12), ColorExtensions.Rgb(0.42, 0.74, 0.30));
+        PixelKit.Fill(context, new Rect(-10, top + 12, size.Width + 20, 3), ColorExtensions.Rgb(0.30, 0.55, 0.22));
         // Tufts repeat every 24 px and shift by Scroll modulo 24, so they keep pace with the
         // pipes.
         var tufts = session.Scroll % 24;
@@ -199,7 +199,7 @@ internal sealed class Scene : PixelControl
         {
             marks.Add(new Rect(x, top, 12, 6));
         }
-        DrawingHelpers.Fill(context, marks, ColorExtensions.Rgb(0.55, 0.84, 0.40));
+        PixelKit.Fill(context, marks, ColorExtensions.Rgb(0.55, 0.84, 0.40));
         var pebbles = new List<Rect>();
         var index = 0;
         for (var x = -tufts - 24; x < size.Width + 24; x += 24)
@@ -208,7 +208,7 @@ internal sealed class Scene : PixelControl
             pebbles.Add(new Rect(x + (index % 3) * 6, top + 22 + (index % 2) * 10, 4, 4));
             index++;
         }
-        DrawingHelpers.Fill(context, pebbles, ColorExtensions.Rgb(0.74, 0.62, 0.40));
+        PixelKit.Fill(context, pebbles, ColorExtensions.Rgb(0.74, 0.62, 0.40));
     }
 
     private void DrawBird(DrawingContext context)
@@ -218,8 +218,8 @@ internal sealed class Scene : PixelControl
         // The shadow is 34 wide on the ground and shrinks with height, reaching its smallest size
         // of 30 percent at 280 above the ground.
         var shadow = 34 * Math.Max(0.3, 1 - above / 400.0);
-        DrawingHelpers.Fill(context,
-            DrawingHelpers.PixelDisc(new Point(position.X, session.Ground + 5), shadow / 2, 3, 2),
+        PixelKit.Fill(context,
+            PixelKit.PixelDisc(new Point(position.X, session.Ground + 5), shadow / 2, 3, 2),
             ColorExtensions.Rgb(0.30, 0.55, 0.22));
         // The buddy is drawn 4 px above BirdY, using the session's pose and tilt.
         BuddyDrawing.DrawBuddy(context, session.Pose(), new Point(position.X, position.Y - 4),
@@ -233,12 +233,12 @@ internal sealed class Scene : PixelControl
             // Puffs fade linearly from 0.9 opacity to nothing over their life.
             var fade = 1 - puff.Age / puff.Life;
             var rect = new Rect(puff.Position.X - puff.Size / 2, puff.Position.Y - puff.Size / 2, puff.Size, puff.Size);
-            DrawingHelpers.Fill(context, rect, Colors.White.Opacity(fade * 0.9));
+            PixelKit.Fill(context, rect, Colors.White.Opacity(fade * 0.9));
         }
         foreach (var popup in session.Popups)
         {
-            if (popup.Big) DrawingHelpers.DrawBanner(context, popup.Text, popup.Age, popup.Position);
-            else DrawingHelpers.DrawPopup(context, popup.Text, popup.Age, popup.Position);
+            if (popup.Big) PixelKit.DrawBanner(context, popup.Text, popup.Age, popup.Position);
+            else PixelKit.DrawPopup(context, popup.Text, popup.Age, popup.Position);
         }
     }
 
@@ -248,11 +248,11 @@ internal sealed class Scene : PixelControl
         // the top corner.
         if (session.Phase == GamePhase.Playing && !session.Started)
         {
-            DrawingHelpers.DrawChip(context, "Space or click to flap", new Point(session.BirdX, session.BirdY - 36), UnitPoint.Bottom);
+            PixelKit.DrawChip(context, "Space or click to flap", new Point(session.BirdX, session.BirdY - 36), UnitPoint.Bottom);
         }
         if (session.Phase == GamePhase.Playing && session.Started)
         {
-            DrawingHelpers.DrawChip(context, session.ScoreText, new Point(size.Width - 12, 12), UnitPoint.TopTrailing);
+            PixelKit.DrawChip(context, session.ScoreText, new Point(size.Width - 12, 12), UnitPoint.TopTrailing);
         }
     }
 }

@@ -446,7 +446,7 @@ internal sealed partial class GoodnightBoard : PixelControl
 
         for (var band = 0; band < bands; band++)
         {
-            PixelGraphics.Fill(context, new Rect(0, band * h, size.Width, h), Mix(band / (double)(bands - 1)));
+            PixelDrawing.Fill(context, new Rect(0, band * h, size.Width, h), Mix(band / (double)(bands - 1)));
         }
 
         // Stars twinkle in three brightness steps, updated eight times a second.
@@ -476,12 +476,12 @@ internal sealed partial class GoodnightBoard : PixelControl
             }
         }
         // The flashes are filled before the stars so each star sits on top of its own cross.
-        PixelGraphics.Fill(context, shooting, Colors.White.Opacity(0.5));
+        PixelDrawing.Fill(context, shooting, Colors.White.Opacity(0.5));
 
         double[] alphas = [0.35, 0.65, 1.0];
         for (var step = 0; step < 3; step++)
         {
-            PixelGraphics.Fill(context, small[step], StarColor.Opacity(alphas[step]));
+            PixelDrawing.Fill(context, small[step], StarColor.Opacity(alphas[step]));
         }
 
         // Drawn last among the sky layers, so the moon covers any star behind it.
@@ -501,7 +501,7 @@ internal sealed partial class GoodnightBoard : PixelControl
             var x = (center.X + radius * Math.Cos(angle) - side / 2) / 2d;
             var y = (center.Y + radius * Math.Sin(angle) - side / 2) / 2d;
             // The dot's corner is halved, rounded and doubled, so every dot lands on even pixels.
-            rects.Add(new Rect(PixelGraphics.Round(x) * 2, PixelGraphics.Round(y) * 2, side, side));
+            rects.Add(new Rect(PixelDrawing.Round(x) * 2, PixelDrawing.Round(y) * 2, side, side));
         }
         return rects;
     }
@@ -510,8 +510,8 @@ internal sealed partial class GoodnightBoard : PixelControl
     {
         var center = new Point(320, 262);
         // Radius snaps to multiples of 4 between 80 and 112; Breath 0.5 gives Round(24) × 4 = 96.
-        var radius = PixelGraphics.Round((80 + 32 * session.Breath) / 4) * 4;
-        PixelGraphics.Fill(context, RingDots(center, radius, 40, 4, 0, 40), RingColor.Opacity(0.4));
+        var radius = PixelDrawing.Round((80 + 32 * session.Breath) / 4) * 4;
+        PixelDrawing.Fill(context, RingDots(center, radius, 40, 4, 0, 40), RingColor.Opacity(0.4));
     }
 
     private void DrawBed(DrawingContext context, Avalonia.Size size)
@@ -519,16 +519,16 @@ internal sealed partial class GoodnightBoard : PixelControl
         var wood = ColorExtensions.Rgb(0.42, 0.27, 0.24);
         var woodLight = ColorExtensions.Rgb(0.52, 0.35, 0.3);
         // A dark floor from y 360, topped by a lighter 4-px line.
-        PixelGraphics.Fill(context, new Rect(0, 360, size.Width, 80), ColorExtensions.Hex(0x111A2C));
-        PixelGraphics.Fill(context, new Rect(0, 360, size.Width, 4), ColorExtensions.Hex(0x1C2A42));
+        PixelDrawing.Fill(context, new Rect(0, 360, size.Width, 80), ColorExtensions.Hex(0x111A2C));
+        PixelDrawing.Fill(context, new Rect(0, 360, size.Width, 4), ColorExtensions.Hex(0x1C2A42));
 
         var frame = new Rect(170, 262, 300, 110);
-        PixelGraphics.DrawBox(context, frame, 4, wood, WoodLine, woodLight, null, false);
+        PixelDrawing.DrawBox(context, frame, 4, wood, WoodLine, woodLight, null, false);
         // The inner panel is inset 16 px on every side of the frame.
-        PixelGraphics.DrawBox(context, frame.Deflate(16), 4, woodLight, WoodLine, null, wood, false);
+        PixelDrawing.DrawBox(context, frame.Deflate(16), 4, woodLight, WoodLine, null, wood, false);
 
         var foot = new Rect(230, 290, 180, 40);
-        PixelGraphics.DrawBox(context, foot, 4, ColorExtensions.Hex(0xE4EAF2), ColorExtensions.Hex(0x6A7A96),
+        PixelDrawing.DrawBox(context, foot, 4, ColorExtensions.Hex(0xE4EAF2), ColorExtensions.Hex(0x6A7A96),
             Colors.White, ColorExtensions.Hex(0xC4CEDD), false);
     }
 
@@ -537,7 +537,7 @@ internal sealed partial class GoodnightBoard : PixelControl
     private System.Collections.Generic.List<Rect> BlanketShape(double top, double bottom, double minX, double width, bool hem)
     {
         // Lift takes the values 0 to 3 px and deepens the arch as the breath fills.
-        var lift = PixelGraphics.Round(session.Breath * 3);
+        var lift = PixelDrawing.Round(session.Breath * 3);
         var rects = new System.Collections.Generic.List<Rect>();
         for (var x = minX; x < minX + width; x += 10)
         {
@@ -545,7 +545,7 @@ internal sealed partial class GoodnightBoard : PixelControl
             // The parabola 2·big·(1 − big) is 0 at the edges and 0.5 at the middle. With top 306
             // and lift 0, the first column (big ≈ 0.015) lands at y 320 and a middle column at
             // 306; lift 3 raises the middle to 304.
-            var y = PixelGraphics.Round((top + 14 - 2 * big * (1 - big) * (28 + lift)) / 2) * 2;
+            var y = PixelDrawing.Round((top + 14 - 2 * big * (1 - big) * (28 + lift)) / 2) * 2;
             rects.Add(new Rect(x, y, 10, hem ? 8 : bottom - y));
         }
         return rects;
@@ -555,7 +555,7 @@ internal sealed partial class GoodnightBoard : PixelControl
     {
         // The bottom extends 20 px past the arena so the blanket runs off the lower edge.
         var shape = BlanketShape(306, size.Height + 20, 150, 340, false);
-        PixelGraphics.Fill(context, shape, BlanketColor);
+        PixelDrawing.Fill(context, shape, BlanketColor);
 
         // Stars printed on the blanket, clipped to its shape.
         var clip = new GeometryGroup { FillRule = FillRule.NonZero };
@@ -564,12 +564,12 @@ internal sealed partial class GoodnightBoard : PixelControl
         foreach (var rect in shape) { clip.Children.Add(new RectangleGeometry(rect)); }
         using (context.PushGeometryClip(clip))
         {
-            PixelGraphics.Fill(context, BlanketStars, GoodnightArt.ColorFor('W') ?? Colors.White);
+            PixelDrawing.Fill(context, BlanketStars, GoodnightArt.ColorFor('W') ?? Colors.White);
         }
 
         // The hem is drawn last over the top edge; its bottom argument is ignored because hem is
         // set.
-        PixelGraphics.Fill(context, BlanketShape(306, 0, 150, 340, true), HemColor);
+        PixelDrawing.Fill(context, BlanketShape(306, 0, 150, 340, true), HemColor);
     }
 
     private void DrawText(DrawingContext context, Avalonia.Size size)
@@ -612,10 +612,10 @@ internal sealed partial class GoodnightBoard : PixelControl
             // SleepTime 2.6, Z 0 has phase 0.5: y = 230 − 60 = 170, alpha 1, size 3.
             var t = (session.SleepTime - 1.6) * 0.5 + index / 4.0;
             var phase = t % 1;
-            var x = PixelGraphics.Round((anchor.X + phase * 70 + Math.Sin(phase * 7 + index) * 8) / 2d) * 2;
-            var y = PixelGraphics.Round((anchor.Y - phase * 120) / 2d) * 2;
+            var x = PixelDrawing.Round((anchor.X + phase * 70 + Math.Sin(phase * 7 + index) * 8) / 2d) * 2;
+            var y = PixelDrawing.Round((anchor.Y - phase * 120) / 2d) * 2;
             // Opacity fades in and out with sin(phase·π), snapped to thirds: 0, 1/3, 2/3 or 1.
-            var alpha = PixelGraphics.Round(Math.Sin(phase * Math.PI) * 3d) / 3;
+            var alpha = PixelDrawing.Round(Math.Sin(phase * Math.PI) * 3d) / 3;
             using (context.PushOpacity(alpha))
             {
                 context.DrawPixelText("Z", new Point(x, y), 2 + Math.Floor(phase * 3), RingColor);

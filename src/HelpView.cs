@@ -79,7 +79,7 @@ public sealed class HelpView : UserControl
             13, Arcade.InkSoft, wrap: true));
         intro.Children.Add(words);
         GuideButton = new PixelLabelButton("Show the guide", PixelButtonKind.Secondary, 1.5,
-            onTap: WelcomeGuide.Show) { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
+            action: WelcomeGuide.Show) { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
         Grid.SetColumn(GuideButton, 1);
         intro.Children.Add(GuideButton);
         var motif = new CritterMotifView(look.Skin.Species, palette, 3)

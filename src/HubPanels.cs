@@ -9,7 +9,7 @@
  * pressed.
  */
 using Avalonia;
-using Avalonia.Animations;
+using Avalonia.Animation;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Input;

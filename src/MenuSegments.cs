@@ -21,6 +21,14 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
         private readonly bool selected;
         private bool down;
 
+        /// <summary>The face is the Segment itself; the caller sets the label as its Child.</summary>
+        public Segment(bool selected, Geometry? geometry, Action action) : base(new Panel(), action)
+        {
+            this.selected = selected;
+            Clip = geometry;
+            Paint();
+        }
+
         protected override void HoverChanged() { Paint(); }
         protected override void OnPointerPressed(PointerPressedEventArgs e) { down = true; Paint(); base.OnPointerPressed(e); }
         protected override void OnPointerReleased(PointerReleasedEventArgs e) { down = false; Paint(); base.OnPointerReleased(e); }
@@ -35,7 +43,7 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
                 : down ? Arcade.Accent.Opacity(0.32)
                 : IsHovering ? Arcade.Accent.Opacity(0.16)
                 : Colors.Transparent;
-            ((Border)Child!).Background = new SolidColorBrush(tone);
+            Background = new SolidColorBrush(tone);
         }
     }
 
@@ -58,7 +66,7 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
                         Text = label(item),
                         Classes = { "uistrong" },
                         FontSize = Ui.S(9),
-                        Foreground = item.Equals(current) ? Arcade.OnAccent : Arcade.Ink,
+                        Foreground = PixelPaint.Brush(item.Equals(current) ? Arcade.OnAccent : Arcade.Ink),
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center
                     }

@@ -16,7 +16,7 @@ internal readonly record struct SceneRGB(double R, double G, double B);
 /// <summary>
 /// Pixel-art primitives. Shape coordinates are snapped to the art grid.
 /// </summary>
-internal static class PixelArt
+internal static class PixelKit
 {
     /// <summary>
     /// Midpoints round away from zero, so 2.5 becomes 3 rather than the banker's 2.

@@ -496,7 +496,7 @@ static class PixelBoxes
         return Math.Round(value, MidpointRounding.AwayFromZero);
     }
 
-    public static void Fill(this DrawingContext context, Rect rect, Color color)
+    public static void Fill(DrawingContext context, Rect rect, Color color)
     {
         // Fully transparent colours and empty or negative rectangles draw nothing.
         if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0)
@@ -506,7 +506,7 @@ static class PixelBoxes
         context.FillRectangle(PixelPaint.Brush(color), rect);
     }
 
-    public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+    public static void Fill(DrawingContext context, List<Rect> rects, Color color)
     {
         if (color.A == 0 || rects.Count == 0)
         {
@@ -531,7 +531,7 @@ static class PixelBoxes
         context.DrawGeometry(PixelPaint.Brush(color), null, group);
     }
 
-    public static void DrawBox(this DrawingContext context, Rect rect, double px, Color fill, Color outline,
+    public static void DrawBox(DrawingContext context, Rect rect, double px, Color fill, Color outline,
         Color? light, Color? dark, bool drop = false)
     {
         IBrush outlineBrush = PixelPaint.Brush(outline);

@@ -24,7 +24,7 @@ internal static class PixelMath
     /// <summary>
     /// Per-channel linear blend, a at t = 0 and b at t = 1; t is not clamped.
     /// </summary>
-    public static Color Mix(PixelColor a, PixelColor b, double t) =>
+    public static Color Mix(SceneRGB a, SceneRGB b, double t) =>
         ColorExtensions.Rgb(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t);
 
     /// <summary>A disc of horizontal run rects, centered on <paramref name="center"/>, in square pixels of side
@@ -88,7 +88,7 @@ internal static class PixelMath
         return rects;
     }
 
-    public static void Fill(this DrawingContext context, Rect rect, Color color)
+    public static void Fill(DrawingContext context, Rect rect, Color color)
     {
         // Transparent colours and empty rects draw nothing.
         if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0) { return; }
@@ -96,7 +96,7 @@ internal static class PixelMath
     }
 
     /// <summary>Fill many rects with one colour, as a single path.</summary>
-    public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+    public static void Fill(DrawingContext context, List<Rect> rects, Color color)
     {
         if (color.A == 0 || rects.Count == 0) { return; }
         // Opaque fills go rect by rect with one shared brush; overlaps cannot show because nothing
@@ -115,7 +115,7 @@ internal static class PixelMath
     }
 
     /// <summary>A vertical gradient over the rect, as <paramref name="count"/> flat bands drawn top to bottom.</summary>
-    public static void FillBands(this DrawingContext context, Rect rect, PixelColor top, PixelColor bottom, int count)
+    public static void FillBands(DrawingContext context, Rect rect, SceneRGB top, SceneRGB bottom, int count)
     {
         // The band height is rounded to even pixels; a 100-px rect in 3 bands gives 34, 34 and
         // then the 32 left over.
@@ -132,7 +132,7 @@ internal static class PixelMath
 
     /// <summary>A rising floating figure in the heading colour (<see cref="Arcade.OnAccent"/>) over a border.
     /// <paramref name="age"/> is seconds since it was spawned.</summary>
-    public static void DrawBanner(this DrawingContext context, string text, double age, Point point, double px = 4)
+    public static void DrawBanner(DrawingContext context, string text, double age, Point point, double px = 4)
     {
         // The figure rises 2 px per tenth of a second in whole steps: age 0.37 gives 6 px.
         var rise = (int)(age * 10) * 2;
@@ -146,12 +146,12 @@ internal static class PixelMath
         context.DrawPixelText(text, anchor, px, Arcade.OnAccent);
     }
 
-    public static void DrawPopup(this DrawingContext context, string text, double age, Point point, double px = 2) =>
+    public static void DrawPopup(DrawingContext context, string text, double age, Point point, double px = 2) =>
         context.DrawPixelText(text, new Point(point.X, point.Y - (int)(age * 10) * 2), px, Arcade.OnAccent, null, Arcade.Outline);
 
     /// <summary>A callout / caption chip on a paper box, placed by <paramref name="anchor"/> at whole-pixel
     /// positions. Default text colour is <see cref="Arcade.Ink"/>.</summary>
-    public static Rect DrawChip(this DrawingContext context, string text, Point point, UnitPoint anchor, double px = 2, Color? color = null)
+    public static Rect DrawChip(DrawingContext context, string text, Point point, UnitPoint anchor, double px = 2, Color? color = null)
     {
         // Pads the text 24 px across and 16 px down around a height of 7 × px.
         var width = PixelFont.Width(text) * px + 24;

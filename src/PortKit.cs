@@ -2,7 +2,8 @@
  * Small helpers for code carried over from the original port: an enum value's raw name is its
  * member name with the first letter lowered ("RedPanda" gives "redPanda"), and FromRawName reads
  * that form back, null for a name no member has. Range counts from one whole number to another
- * inclusive, Until stops before the end, and Capitalized raises the first letter.
+ * inclusive, Until stops before the end, and Capitalized raises the first letter. Also runs a
+ * block on a value and hands the value back, for setting up a control inside an expression.
  */
 using System;
 using System.Collections.Generic;
@@ -26,4 +27,16 @@ public static class PortKit
     public static IEnumerable<int> Until(int from, int to) => from >= to ? [] : Enumerable.Range(from, to - from);
 
     public static string Capitalized(string text) => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
+
+    public static T Also<T>(this T value, Action<T> block)
+    {
+        block(value);
+        return value;
+    }
+}
+
+/// <summary>A closed range of whole numbers, both ends included, as Swift's ClosedRange.</summary>
+public readonly record struct IntRange(int Lower, int Upper)
+{
+    public bool Contains(int value) => value >= Lower && value <= Upper;
 }

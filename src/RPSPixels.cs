@@ -37,7 +37,7 @@ namespace FenneFen
         /// </summary>
         public static double Round(double value) => Math.Round(value, MidpointRounding.AwayFromZero);
 
-        public static void Fill(this DrawingContext context, Rect rect, Color color)
+        public static void Fill(DrawingContext context, Rect rect, Color color)
         {
             // Transparent colors and empty rectangles draw nothing.
             if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0) return;
@@ -47,7 +47,7 @@ namespace FenneFen
         // A whole layer is one geometry, so its alpha is added once and stays
         // flat against whatever is behind it instead of stacking. Opaque layers
         // keep the cheap path.
-        public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+        public static void Fill(DrawingContext context, List<Rect> rects, Color color)
         {
             // A clear color or an empty list draws nothing.
             if (color.A == 0 || rects.Count == 0) return;
@@ -64,7 +64,7 @@ namespace FenneFen
 
         // The game's panel language in one call: optional drop, the outline
         // shell, the fill, and the light and dark bands inset from the edge.
-        public static void DrawBox(this DrawingContext context, Rect rect, double px, Color fill,
+        public static void DrawBox(DrawingContext context, Rect rect, double px, Color fill,
                                    Color outline, Color? light, Color? dark, bool drop = false)
         {
             // A drop repeats the outline shape one px lower and is drawn first, so only its lower

@@ -89,13 +89,13 @@ internal static class JumpGraphics
         return rects;
     }
 
-    public static void Fill(this DrawingContext context, Rect rect, Color color)
+    public static void Fill(DrawingContext context, Rect rect, Color color)
     {
         if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0) return;
         context.FillRectangle(PixelPaint.Brush(color), rect);
     }
 
-    public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+    public static void Fill(DrawingContext context, List<Rect> rects, Color color)
     {
         if (color.A == 0 || rects.Count == 0) return;
 
@@ -115,7 +115,7 @@ internal static class JumpGraphics
     }
 
     public static void DrawBox(
-        this DrawingContext context,
+        DrawingContext context,
         Rect rect,
         double px,
         Color fill,
@@ -138,7 +138,7 @@ internal static class JumpGraphics
         if (dark is { } darkColor) Fill(context, new Rect(inner.X, inner.Bottom - px, inner.Width, px), darkColor);
     }
 
-    public static void FillBands(this DrawingContext context, Rect rect, SceneRGB top, SceneRGB bottom, int count)
+    public static void FillBands(DrawingContext context, Rect rect, SceneRGB top, SceneRGB bottom, int count)
     {
         // Band height is rounded to an even number and the last band stretches to the bottom to
         // absorb the rounding. Example: height 305 with 5 bands gives 62-pixel bands, and the last
@@ -155,7 +155,7 @@ internal static class JumpGraphics
         }
     }
 
-    public static void DrawBanner(this DrawingContext context, string text, double age, Point point, double px = 4)
+    public static void DrawBanner(DrawingContext context, string text, double age, Point point, double px = 4)
     {
         // The banner rises in 2-pixel steps every tenth of a second, so at age 0.35 it sits 6
         // pixels higher.
@@ -168,7 +168,7 @@ internal static class JumpGraphics
         PixelDrawing.DrawPixelText(context, text, at, px, Arcade.OnAccent);
     }
 
-    public static Rect DrawChip(this DrawingContext context, string text, Point point, UnitPoint anchor, double px = 2, Color? color = null)
+    public static Rect DrawChip(DrawingContext context, string text, Point point, UnitPoint anchor, double px = 2, Color? color = null)
     {
         // Width is the text's font width scaled by px plus 24 of padding; height is seven font
         // units plus 16.

@@ -12,12 +12,14 @@ namespace FenneFen;
 public enum ArcadeColor
 {
     Paper, PaperDeep, Rule, Ink, InkSoft, Outline, BevelLight, BevelDark, Scrim, Accent,
-    AccentDeep, AccentLight, OnAccent, Tint, Gold, Good, Bad
+    AccentDeep, AccentLight, OnAccent, Tint, Gold, Good, Bad, InkFaint, InkDark, Invert, Panel, White,
+    Cream, Red, Tomato, Ember, Butter, Emerald, Sky, LoveInk, Charcoal, Slate500, Slate600, Slate800,
+    SystemLight, Bezel
 }
 
-public enum PixelButtonKind { Primary, Plain, Quiet, Choice }
+public enum PixelButtonKind { Primary, Plain, Quiet, Choice, Secondary, Good, Bad, Danger }
 
-public enum PixelButtonTone { Normal, Faded, Good, Bad }
+public enum PixelButtonTone { Normal, Faded, Muted, Good, Bad }
 
 public enum BubbleSide { Left, Right }
 

@@ -408,7 +408,7 @@ internal static class PixelShapes
         return rects;
     }
 
-    public static void Fill(this DrawingContext context, Rect rect, Color color)
+    public static void Fill(DrawingContext context, Rect rect, Color color)
     {
         // Fully transparent colors and empty rectangles are skipped without drawing.
         if (color.A == 0 || rect.Width <= 0 || rect.Height <= 0)
@@ -417,7 +417,7 @@ internal static class PixelShapes
     }
 
     /// <summary>Fills the rectangles; translucent colors go as one geometry so overlaps don't darken.</summary>
-    public static void Fill(this DrawingContext context, List<Rect> rects, Color color)
+    public static void Fill(DrawingContext context, List<Rect> rects, Color color)
     {
         if (color.A == 0 || rects.Count == 0)
             return;
@@ -439,7 +439,7 @@ internal static class PixelShapes
     }
 
     /// <summary>Big outlined text that rises with its age.</summary>
-    public static void DrawBanner(this DrawingContext context, string text, double age, Point point, double px = 4)
+    public static void DrawBanner(DrawingContext context, string text, double age, Point point, double px = 4)
     {
         double rise = (int)(age * 10) * 2d;
         var at = new Point(point.X, point.Y - rise);

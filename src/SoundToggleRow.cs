@@ -17,7 +17,7 @@ public sealed class SoundToggleRow : Avalonia.Controls.Decorator, ISyncable
     {
         this.settings = settings;
         Sound = effect;
-        PlayButton = new PixelLabelButton("Play", PixelButtonKind.Plain, labelScale: 1.5,
+        PlayButton = new PixelLabelButton("Play", PixelButtonKind.Plain, scale: 1.5,
             action: () => SoundPlayer.Shared.Preview(effect));
         Avalonia.Controls.ToolTip.SetTip(PlayButton, "Play " + effect.Title);
         Switch = new PixelSwitch(effect.Title, () => settings.IsSoundOn(effect), on => settings.SetSound(effect, on))
