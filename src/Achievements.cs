@@ -227,7 +227,7 @@ public static class AchievementExtensions
                         case Achievement.Fashionista or Achievement.Wardrobe:
                             return $"Own {amount} outfits";
                         case Achievement.ClosetComplete:
-                            // The amount is Outfit.ShopCases.Length, so the number in this text
+                            // The amount is OutfitExtensions.ShopCases.Length, so the number in this text
                             // follows the shop's outfit list.
                             return $"Own all {amount} outfits";
                         case Achievement.TenTreats or Achievement.FiftyTreats:
@@ -342,8 +342,8 @@ public static class AchievementExtensions
             Achievement.TenGames => 10,
             Achievement.FiftyGames => 50,
             Achievement.ArcadeLegend => 250,
-            Achievement.Sampler => MiniGame.AllCases.Count(g => g.IsFree),
-            Achievement.AllGames => MiniGame.AllCases.Length,
+            Achievement.Sampler => MiniGameExtensions.AllCases.Count(g => g.IsFree),
+            Achievement.AllGames => MiniGameExtensions.AllCases.Length,
             Achievement.StreakThree => 3,
             Achievement.StreakWeek => 7,
             Achievement.HundredCoins => 100,
@@ -354,11 +354,11 @@ public static class AchievementExtensions
             Achievement.BigSpender => 5000,
             Achievement.Fashionista => 5,
             Achievement.Wardrobe => 12,
-            Achievement.ClosetComplete => Outfit.ShopCases.Length,
-            Achievement.AllSkins => Skin.ShopCases.Length,
+            Achievement.ClosetComplete => OutfitExtensions.ShopCases.Length,
+            Achievement.AllSkins => SkinExtensions.ShopCases.Length,
             Achievement.TenTreats => 10,
             Achievement.FiftyTreats => 50,
-            Achievement.TasteTester => Treat.AllCases.Length,
+            Achievement.TasteTester => TreatExtensions.AllCases.Length,
             Achievement.Fisher => 10,
             Achievement.MasterAngler => FishCatalog.Count,
             Achievement.Artist => 3,

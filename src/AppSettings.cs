@@ -449,7 +449,7 @@ public sealed class AppSettings : Observable
         {
             // With no stored list, effects whose DefaultOn is false start disabled; nothing is
             // written here.
-            this.disabledSounds = [.. SoundEffectExtensions.AllCases.Where(e => !e.DefaultOn)];
+            this.disabledSounds = [.. SoundEffect.AllCases.Where(e => !e.DefaultOn)];
         }
 
         // Snoring joined the off-by-default effects later: it is switched off once for everyone, and a choice made since then sticks.

@@ -608,7 +608,7 @@ public sealed class ChatModel : Observable
         }
         Input = "";
         Attachments = Array.Empty<ScreenShot>();
-        SoundPlayer.Shared.Play(SoundEffect.ChatSend, null, 0);
+        SoundPlayer.Shared.Play(SoundEffect.Send, null, 0);
         var question = new ChatMessage(ChatRole.User, text, false, false, null) { Images = images, Date = Now() };
         if (images.Count > 0)
         {
@@ -1252,7 +1252,7 @@ public sealed class ChatModel : Observable
             // Thinking.
             OnActivity?.Invoke(isPresented ? ChatActivity.Talking : ChatActivity.Thinking);
             if (isPresented && settings.IsOn(FenneFenAnimation.Chat))
-                SoundPlayer.Shared.Play(SoundEffect.ChatTick, null, 0.075);
+                SoundPlayer.Shared.Play(SoundEffect.Babble, null, 0.075);
             if (FollowsLatest) BumpScroll();
         }
         else if (streamFinished && pending.Length == 0)

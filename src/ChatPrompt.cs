@@ -254,12 +254,12 @@ public static class ChatPrompt
         describeScreen ? ScreenshotRule : PrivateScreenshotRule;
 
     /// <summary>
-    /// Returns the answer-length paragraph. Minimal is the only length whose text depends on
+    /// Returns the answer-length paragraph. Answer (minimal) is the only length whose text depends on
     /// describeScreen, which is why it is handled before the switch.
     /// </summary>
     private static string LengthRule(ResponseLength length, bool describeScreen)
     {
-        if (length == ResponseLength.Minimal)
+        if (length == ResponseLength.Answer)
         {
             // With describing off, tile reads stay in the model's thinking, in line with
             // PrivateScreenshotRule's ban on reading out the screen. With it on, one short read
@@ -295,7 +295,7 @@ public static class ChatPrompt
             case ResponseLength.Balanced:
                 return "Answer length: balanced. Reply in a short paragraph or two, usually under 150 words. "
                     + "Use a short list or code block when it makes the answer clearer. No preamble or filler.";
-            // Detailed is also the fallback for any value other than Minimal, Short or Balanced. A
+            // Detailed is also the fallback for any value other than Answer, Short or Balanced. A
             // new ResponseLength member would get this longest rule until it has its own case.
             default:
                 return "Answer length: detailed. Give a thorough answer: explain the reasoning, and include "

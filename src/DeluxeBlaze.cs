@@ -51,7 +51,7 @@ public static class DeluxeBlaze
     /// <summary>
     /// Body colours in this set become fixed Face pixels, not flame.
     /// </summary>
-    private static readonly HashSet<CellColor> Keep=[CellColor.FlamePupil,CellColor.FlameDetail,CellColor.FlameHighlight,CellColor.FlameEarTip,CellColor.FlameKindling,CellColor.FlameEmber];
+    private static readonly HashSet<CellColor> Keep=[CellColor.Eye,CellColor.Marking,CellColor.Shine,CellColor.Inner,CellColor.Gill,CellColor.Blush];
     private static readonly Lazy<List<Mark>> Marks=new(()=>MarksIn(Rows));
     private static readonly Lazy<List<Mark>> Extras=new(()=>ExtrasFor(Marks.Value,Species.Blaze));
     private static readonly Lazy<List<Mark>> Gems=new(()=>Marks.Value.Where(m=>GemColors.ContainsKey(m.Key)).ToList());

@@ -869,7 +869,7 @@ public sealed class GameProgress : Observable
     private HashSet<Achievement> StatAchievements()
     {
         HashSet<Achievement> reached = [];
-        foreach (var achievement in AchievementExtensions.AllCases)
+        foreach (var achievement in Achievement.AllCases)
         {
             // only achievements with a numeric goal are checked here; Overachiever is left to
             // Grant, so it can count the wins granted in the same pass.
@@ -934,7 +934,7 @@ public sealed class GameProgress : Observable
     {
         // new wins keep the order of AllCases, and anything already held is dropped, so repeated
         // claims are harmless.
-        var fresh = AchievementExtensions.AllCases.Where(a => candidates.Contains(a) && !achievements.Contains(a)).ToList();
+        var fresh = Achievement.AllCases.Where(a => candidates.Contains(a) && !achievements.Contains(a)).ToList();
         if (fresh.Count == 0)
         {
             // nothing new means nothing is written or notified.

@@ -419,7 +419,7 @@ public sealed class ArcadeWindowProbe : IGuideArcadeProbe
         // While a session runs the tabs are hidden, so layout passes are ignored and tabsKey keeps
         // its last value.
         if (!ShowsTabs) return;
-        var key = string.Join(';', HubTabExtensions.AllCases.Select(t => TabRect(t)?.ToString() ?? "-"));
+        var key = string.Join(';', HubTab.AllCases.Select(t => TabRect(t)?.ToString() ?? "-"));
         if (key == tabsKey) return;
         tabsKey = key;
         changes?.Invoke();

@@ -71,7 +71,7 @@ public sealed class FeedPanel : HubPanel
         body.Children.Add(HubKit.Centered(HubKit.Pad(new PixelText($"{PetName.Current} keeps looking at the snack shelf", 2), bottom: 8)));
         body.Children.Add(HubKit.Centered(HubKit.Pad(new PixelText("With Premium you can buy it treats, keep its belly full, and it smiles about it on your desktop.", 1.5, ArcadeColor.InkSoft, 420, HorizontalAlignment.Center), bottom: 20)));
         var shelf = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Avalonia.Thickness(0, 0, 0, 22) };
-        foreach (Treat treat in Treat.AllCases)
+        foreach (Treat treat in TreatExtensions.AllCases)
         {
             // The preview shelf is dimmed to 0.6 and uses plain panels with no click handler, so
             // treats cannot be fed from it.
@@ -145,7 +145,7 @@ public sealed class FeedPanel : HubPanel
         }
 
         var box = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Avalonia.Thickness(0, 0, 0, 18) };
-        foreach (Treat treat in Treat.AllCases) box.Children.Add(TreatSlot(treat));
+        foreach (Treat treat in TreatExtensions.AllCases) box.Children.Add(TreatSlot(treat));
         root.Children.Add(box);
         root.Children.Add(HubKit.Centered(new PixelText(FootLine(Progress.IsFull, hunger), 1.5, ArcadeColor.InkSoft)));
         return root;

@@ -60,7 +60,7 @@ public enum PointerReason
     TapMove, GlobalMove, LocalMove, TrackingArea, Show, Step, Size, Screens, MouseUp, FellThrough
 }
 
-public enum HoldStyle { Charge, Carry, Squirm }
+public enum HoldStyle { Charge, Carry, Squirm, Bashful }
 
 public enum HoldRelease { None, Launch }
 
@@ -80,3 +80,59 @@ public enum WallSide { Left, Right, Top, Bottom }
 public enum Edge { Leading, Trailing, Top, Bottom }
 
 public enum ProgressEvent { Thrown, Launched, Hugged, Chatted }
+
+public static class BuddySizeExtensions
+{
+    extension(BuddySize size)
+    {
+        public string RawValue => size.RawName();
+
+        /// <summary>Screen points per sprite cell: the 18 by 14 grid is 54 by 42 when Small.</summary>
+        public double Cell => size switch
+        {
+            BuddySize.Small => 3,
+            BuddySize.Medium => 5,
+            _ => 8,
+        };
+    }
+
+    public static BuddySize? FromRaw(string? raw) => PortKit.FromRawName<BuddySize>(raw);
+}
+
+public static class IdleFrequencyExtensions
+{
+    extension(IdleFrequency frequency)
+    {
+        public string RawValue => frequency.RawName();
+
+        /// <summary>Seconds from one idle quirk to the next, drawn between the two bounds.</summary>
+        public (double Lower, double Upper) Gap => frequency switch
+        {
+            IdleFrequency.Rarely => (90, 180),
+            IdleFrequency.Sometimes => (40, 90),
+            _ => (15, 40),
+        };
+
+        /// <summary>Seconds without any activity before a quirk may play.</summary>
+        public double QuietTime => frequency switch
+        {
+            IdleFrequency.Rarely => 60,
+            IdleFrequency.Sometimes => 30,
+            _ => 10,
+        };
+    }
+
+    public static IdleFrequency? FromRaw(string? raw) => PortKit.FromRawName<IdleFrequency>(raw);
+}
+
+public static class FenneFenAnimationExtensions
+{
+    extension(FenneFenAnimation animation)
+    {
+        public string RawValue => animation.RawName();
+    }
+
+    public static FenneFenAnimation[] AllCases => Enum.GetValues<FenneFenAnimation>();
+
+    public static FenneFenAnimation? FromRaw(string? raw) => PortKit.FromRawName<FenneFenAnimation>(raw);
+}

@@ -15,15 +15,31 @@ public enum CellColor : byte
     Accent, AccentDeep, AccentLight
 }
 
-public enum EyeStyle { Open, Closed, Happy, Surprised, Squint, Dizzy, Angry, Hidden, Wink, Sad }
+/// <summary>
+/// The sprite draws the first ten; the names after Sad are the games' words for those drawings.
+/// </summary>
+public enum EyeStyle
+{
+    Open, Closed, Happy, Surprised, Squint, Dizzy, Angry, Hidden, Wink, Sad,
+    Normal = Open, Dot = Open, Blink = Closed, HappyClosed = Happy, Sparkle = Happy, Sparkly = Happy,
+    Wide = Surprised, Determined = Squint, Half = Squint, X = Dizzy, Scribble = Dizzy
+}
 
 public enum BrowStyle { None, Raised, Sad }
 
-public enum MouthStyle { None, Smile, Small, Big, Wavy, Frown }
+/// <summary>None is the resting flat line; the names after Frown are the games' words for these shapes.</summary>
+public enum MouthStyle
+{
+    None, Smile, Small, Big, Wavy, Frown,
+    Flat = None, Happy = Smile, O = Small, Oh = Small, HalfClosed = Small, Open = Big, Laugh = Big, Yawn = Big,
+    Grit = Wavy
+}
 
-public enum ArmStyle { Rest, Up, High }
+/// <summary>Down is the games' word for arms at rest.</summary>
+public enum ArmStyle { Rest, Up, High, Down = Rest }
 
-public enum LegStyle { Stand, Dangle }
+/// <summary>Plank, a flat landing, stands.</summary>
+public enum LegStyle { Stand, Dangle, Plank = Stand }
 
 public enum PixelIcon { Heart, SmallHeart, Star, Burst, Puff, Anger, Note, Sparkle, Tear }
 

@@ -469,9 +469,9 @@ public static class DeluxeShade
 	// What keeps the palette's own color over the body.
 	private static readonly HashSet<CellColor> Keep =
 	[
-		CellColor.FurDark, CellColor.FurShade,
-		CellColor.Outline, CellColor.Tongue,
-		CellColor.EyeWhite, CellColor.EyeIris,
+		CellColor.Marking, CellColor.Belly,
+		CellColor.Outline, CellColor.Mouth,
+		CellColor.Shine, CellColor.Eye,
 	];
 
 	// The kinds that count as body when the heat is spread.

@@ -13,7 +13,7 @@ namespace FenneFen;
 
 public static class PortKit
 {
-    public static string RawName<T>(T value) where T : struct, Enum
+    public static string RawName<T>(this T value) where T : struct, Enum
     {
         var name = value.ToString();
         return name.Length == 0 ? name : char.ToLowerInvariant(name[0]) + name[1..];
@@ -26,7 +26,7 @@ public static class PortKit
 
     public static IEnumerable<int> Until(int from, int to) => from >= to ? [] : Enumerable.Range(from, to - from);
 
-    public static string Capitalized(string text) => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
+    public static string Capitalized(this string text) => text.Length == 0 ? text : char.ToUpperInvariant(text[0]) + text[1..];
 
     public static T Also<T>(this T value, Action<T> block)
     {

@@ -46,8 +46,8 @@ public static class PremiumUpgrade
     // Derived from the lists themselves, so a perk added to a list can never
     // come out of the pitch wrong.
 
-    public static int GameCount => MiniGame.AllCases.Length;
-    public static int PremiumGameCount => MiniGame.AllCases.Count(g => !g.IsFree);
+    public static int GameCount => MiniGameExtensions.AllCases.Length;
+    public static int PremiumGameCount => MiniGameExtensions.AllCases.Count(g => !g.IsFree);
     /// <summary>
     /// Free games are the remainder: with 10 games of which 3 are not free, PremiumGameCount is 3
     /// and FreeGameCount 7.
@@ -55,10 +55,10 @@ public static class PremiumUpgrade
     public static int FreeGameCount => GameCount - PremiumGameCount;
 
     public static Skin[] PremiumSkins =>
-        Skin.ShopCases.Where(s => s.IsPremiumOnly).ToArray();
+        SkinExtensions.ShopCases.Where(s => s.IsPremiumOnly).ToArray();
 
     public static Outfit[] PremiumOutfits =>
-        Outfit.AllCases.Where(o => o.IsPremiumOnly).ToArray();
+        OutfitExtensions.AllCases.Where(o => o.IsPremiumOnly).ToArray();
 
     /// <summary>+50%.</summary>
     public static int CoinBoostPercent => (int)Math.Round(50d, MidpointRounding.AwayFromZero);

@@ -47,7 +47,7 @@ public sealed class PremiumUpgradeView : HubPanel
 
         body.Children.Add(new PremiumFeatureGrid());
 
-        if (AppSettings.Shared.PremiumTier == PremiumTier.Standard)
+        if (AppSettings.Shared.PremiumTier == PremiumTier.Free)
         {
             body.Children.Add(HubKit.Caption(PremiumUpgrade.FreeLine));
         }

@@ -125,3 +125,23 @@ public interface IGuideSettingsProbe
     event Action Changes;
     void Unhook();
 }
+
+public static class ResponseLengthExtensions
+{
+    extension(ResponseLength length)
+    {
+        public string RawValue => length.RawName();
+
+        public string Title => length == ResponseLength.Answer ? "Just the answer" : PortKit.Capitalized(length.RawValue);
+
+        public string Detail => length switch
+        {
+            ResponseLength.Answer => "The answer alone, as short as it can be",
+            ResponseLength.Short => "One to three sentences",
+            ResponseLength.Balanced => "A short paragraph or two",
+            _ => "Full explanations with steps and examples",
+        };
+    }
+
+    public static ResponseLength? FromRaw(string? raw) => PortKit.FromRawName<ResponseLength>(raw);
+}

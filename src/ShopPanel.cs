@@ -273,8 +273,8 @@ public sealed class ShopPanel : HubPanel
 	/// skins. Fresh wrappers are made on each read.
 	/// </summary>
 	private ShopItem[] Items => section == 0
-		? Outfit.ShopCases.Select(o => (ShopItem)new ShopItem.OutfitItem(o)).ToArray()
-		: Skin.ShopCases.Select(s => (ShopItem)new ShopItem.SkinItem(s)).ToArray();
+		? OutfitExtensions.ShopCases.Select(o => (ShopItem)new ShopItem.OutfitItem(o)).ToArray()
+		: SkinExtensions.ShopCases.Select(s => (ShopItem)new ShopItem.SkinItem(s)).ToArray();
 
 	/// <summary>
 	/// The species of the critter now shown.
@@ -904,12 +904,12 @@ public sealed class ShopPanel : HubPanel
 			InventoryFilter.Head => OutfitSlot.Head,
 			_ => null,
 		};
-		var prices = Outfit.ShopCases
+		var prices = OutfitExtensions.ShopCases
 			.Where(o => slot is not { } one || o.Slot == one)
 			.Select(o => o.Price).ToList();
 		// With no matching shop outfits, a fixed 40 is used in place of a minimum.
 		int start = prices.Count == 0 ? 40 : prices.Min();
-		var hatPrices = Outfit.ShopCases.Where(o => o.Slot == OutfitSlot.Head)
+		var hatPrices = OutfitExtensions.ShopCases.Where(o => o.Slot == OutfitSlot.Head)
 			.Select(o => o.Price).ToList();
 		// With hats at 40 and 60 and a face piece at 25, Head says 40, Face says 25, and the other
 		// filters still name the cheapest hat, 40.
@@ -953,7 +953,7 @@ public sealed class ShopPanel : HubPanel
 			.OrderBy(s => s.Price)
 			.Cast<Skin?>()
 			.FirstOrDefault()
-		?? Skin.AllCases
+		?? SkinExtensions.AllCases
 			.Where(s => s.Species == gear.Species && !s.IsDeluxe)
 			.Cast<Skin?>()
 			.FirstOrDefault()
@@ -975,7 +975,7 @@ public sealed class ShopPanel : HubPanel
 		// Plan cards go in columns 0 and 2, with column 1 as an 8-wide gutter.
 		var row = new Grid { ColumnDefinitions = new("*,8,*") };
 		int col = 0;
-		foreach (var plan in PremiumPlan.AllCases)
+		foreach (var plan in PremiumPlanExtensions.AllCases)
 		{
 			var card = PlanCard(plan);
 			Grid.SetColumn(card, col * 2);
@@ -988,7 +988,7 @@ public sealed class ShopPanel : HubPanel
 			row
 		);
 		// One disclosure text covers all plan product IDs and is shown only when Payments has one.
-		var disclosure = Payments.Shared.Text(PremiumPlan.AllCases.Select(p => p.ProductId));
+		var disclosure = Payments.Shared.Text(PremiumPlanExtensions.AllCases.Select(p => p.ProductId));
 		if (disclosure is not null)
 		{
 			content.Children.Add(new PixelText(disclosure, 1.5, ArcadeColor.Ink, 400));
@@ -1046,7 +1046,7 @@ public sealed class ShopPanel : HubPanel
 			// With no tier every card offers Get, and Premium is the primary one. A Lite player
 			// sees Upgrade on Premium. Any other card, such as Lite for a Premium player, offers
 			// Switch to Lite.
-			if (tier == PremiumTier.None)
+			if (tier == PremiumTier.Free)
 			{
 				button = Button(
 					isBusy ? "Opening..." : "Get " + plan.Title,

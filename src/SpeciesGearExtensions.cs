@@ -23,7 +23,7 @@ public static class SpeciesGearExtensions {
 		/// skins; a species with no regular skins is Common.
 		public Rarity Rarity {
 			get {
-				var regular = Skin.AllCases.Where(s => s.Species == species && !s.IsDeluxe)
+				var regular = SkinExtensions.AllCases.Where(s => s.Species == species && !s.IsDeluxe)
 					.Select(s => s.Rarity).ToList();
 				// The type is fully qualified because the Rarity property shadows the type name
 				// inside this extension.

@@ -30,3 +30,22 @@ public enum LimitedMachine { Critters, Accessories }
 public enum PremiumPlan { Premium, Lite }
 
 public enum PremiumTier { Free, Lite, Premium }
+
+public static class PremiumTierExtensions
+{
+    extension(PremiumTier tier)
+    {
+        public string RawValue => tier.RawName();
+
+        public bool IsPaid => tier != PremiumTier.Free;
+    }
+
+    public static PremiumTier? FromRaw(string? raw) => PortKit.FromRawName<PremiumTier>(raw);
+
+    /// <summary>
+    /// The tier kept in settings: the stored raw tier when it reads, else Premium for the older
+    /// premium flag and Free without it.
+    /// </summary>
+    public static PremiumTier Stored(bool premium, string? raw) =>
+        FromRaw(raw) ?? (premium ? PremiumTier.Premium : PremiumTier.Free);
+}
