@@ -133,7 +133,7 @@ public static class GuideCopy
     {
         // Tour is the ordered list the counter is measured against, so its length is the total
         // shown on every step, and reordering it renumbers the steps.
-        var all = GuideStepExtensions.Tour;
+        var all = GuideStep.Tour;
         // IndexOf is zero-based, hence the +1: a step at index 2 of a 17-step tour gives (3, 17).
         // A step that isn't in Tour gets -1, which Max lifts to 0, so it reads as step 1.
         return (System.Math.Max(0, System.Array.IndexOf(all, step)) + 1, all.Length);

@@ -86,7 +86,7 @@ public static class HubKit
 	/// A page section header: a label, optionally led by a small icon and trailed by an
 	/// aligned value, with a 2-pixel rule filling the rest of the row.
 	/// </summary>
-	public static Control RuleRow(Control leading, Paint? ruleColor, Control? trailing=null, Control? before=null)
+	public static Control RuleRow(Control leading, Paint? ruleColor=null, Control? trailing=null, Control? before=null)
 	{
 		// The rule is added last, so LastChildFill lets it take whatever width the leading row and
 		// trailing control leave.
@@ -104,7 +104,7 @@ public static class HubKit
 	}
 
 	/// <summary>Lay <paramref name="items"/> out row-wise in a fixed number of columns.</summary>
-	public static Control Grid(IEnumerable<Control> items, int columns, double spacing, double lineSpacing)
+	public static Control Grid(IEnumerable<Control> items, int columns, double spacing=8, double lineSpacing=8)
 	{
 		var column=new StackPanel { Orientation=Orientation.Vertical, Spacing=lineSpacing };
 		StackPanel? row=null; var index=0;

@@ -47,7 +47,7 @@ public record struct Look {
         Gear = Gear.Where(g => g.Slot != outfit.Slot).ToArray();
 
         // Every slot other than Hat lands in Face.
-        _ = outfit.Slot == OutfitSlot.Hat ? Hat = outfit : Face = outfit;
+        _ = outfit.Slot == OutfitSlot.Head ? Hat = outfit : Face = outfit;
     }
 
     public readonly List<Outfit> Outfits {

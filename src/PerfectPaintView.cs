@@ -157,7 +157,7 @@ internal sealed class PerfectPaintView : PixelControl
 
 			// Whole-pixel cell size that fits the art in about 116 by 118; a picture 8 wide and 10
 			// high gets min(11, 14) = 11px cells.
-			double cell = Math.Floor(Math.Min(118 / picture.Height, 116 / picture.Width));
+			double cell = Math.Floor(Math.Min(118.0 / picture.Height, 116.0 / picture.Width));
 			double artWidth = cell * picture.Width;
 			double artHeight = cell * picture.Height;
 			// Centres the art horizontally and within a 120px band that starts 12px below the tile

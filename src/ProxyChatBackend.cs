@@ -218,8 +218,8 @@ public sealed class ProxyChatBackend : ChatBackend
             messages,
             installID,
             conversation.Tier.RawName(),
-            conversation.Purpose.RawValue(),
-            conversation.Effort.RawValue(),
+            conversation.Purpose.RawValue,
+            conversation.Effort.RawValue,
             true)
         {
             DeviceReferrals = referrals,
