@@ -254,7 +254,7 @@ public sealed class AsteroidsBoard : PixelControl
 			var point = new Point(pickup.Position.X, pickup.Position.Y + bob);
 			switch (pickup.Kind)
 			{
-				case AsteroidsSession.PickupKind.Invuln:
+				case AsteroidsSession.PickupKind.Shield:
 				{
 					// The bubble pulses between radius 16 and 14 as the sine changes sign.
 					var r = Math.Sin(pickup.Age * 5) > 0 ? 16.0 : 14;

@@ -154,8 +154,8 @@ public sealed class BubblesBoard : PixelControl
             // Popups drift upward by DeskPx.Rise over a reach of 8 cells. Hot ones are drawn as a
             // boxed label, the rest as plain pop text.
             var center = new Point(popup.Point.X, popup.Point.Y - DeskPx.Rise(age, u * 8));
-            if (popup.Hot) DeskPx.Box(context, popup.Text, center, 3, fade: DeskPx.Fade(age));
-            else DeskPx.Pop(context, popup.Text, center, 4, fade: DeskPx.Fade(age));
+            if (popup.Hot) DeskPx.Box(context, popup.Text, center, 3, opacity: DeskPx.Fade(age));
+            else DeskPx.Pop(context, popup.Text, center, 4, opacity: DeskPx.Fade(age));
         }
     }
 
@@ -178,7 +178,7 @@ public sealed class BubblesBoard : PixelControl
         // during the first 0.12 s and then holds: at t 0.06 it is 6 units down.
         var center = new Point(session.Arena.Width / 2, session.Arena.Height * 0.30 + DeskPx.Snap(System.Math.Min(t, 0.12) / 0.12 * 12, 2));
         // Full strength for the first second, then half for the last 0.3 s.
-        DeskPx.Box(context, session.ShoutText, center, 4, fade: t < 1 ? 1 : 0.5);
+        DeskPx.Box(context, session.ShoutText, center, 4, opacity: t < 1 ? 1 : 0.5);
     }
 
     private void DrawMissFlash(DrawingContext context, Size size)

@@ -540,8 +540,8 @@ public sealed partial class BuddyEngine : Observable
     }
 
     /// <summary>
-    /// heartSerial gives each heart a fresh Id. The other values are random draws, and the outline
-    /// flag is set when its draw reaches 0.7.
+    /// heartSerial gives each heart a fresh Id. The other values are random draws, and the
+    /// Small flag is set when its draw reaches 0.7.
     /// </summary>
     void SpawnHeart(double now)
     {
@@ -550,13 +550,13 @@ public sealed partial class BuddyEngine : Observable
             Id: heartSerial,
             Born: now,
             Life: BuddyClock.Uniform(1.0, ChargeTime),
-            Angle: BuddyClock.Uniform(3.5, 14.5),
-            Distance: BuddyClock.Uniform(1.5, 4.0),
+            X: BuddyClock.Uniform(3.5, 14.5),
+            Y: BuddyClock.Uniform(1.5, 4.0),
             Size: BuddyClock.Uniform(7.0, 11.0),
-            Spin: BuddyClock.Uniform(-2.5, 2.5),
-            Speed: BuddyClock.Uniform(2.0, 3.2),
+            Drift: BuddyClock.Uniform(-2.5, 2.5),
+            Rise: BuddyClock.Uniform(2.0, 3.2),
             Phase: BuddyClock.Uniform(0, Math.PI * 2),
-            Outline: BuddyClock.Uniform(0.0, 1.0) >= 0.7));
+            Small: BuddyClock.Uniform(0.0, 1.0) >= 0.7));
     }
 
     /// <summary>

@@ -41,7 +41,7 @@ public sealed class CritterMotifView : Control
     public static void Draw(DrawingContext context, Species species, AxoPalette palette, double cell,
                             double originX = 0, double originY = 0)
     {
-        foreach (var pixel in species.MotifRowsIn(palette).MotifCells())
+        foreach (var pixel in SpeciesExtensions.MotifCells(species.MotifRowsIn(palette)))
             PixelPaint.FillRect(context, new Rect(originX + pixel.X * cell, originY + pixel.Y * cell, cell, cell),
                 palette.ColorFor(pixel.Color));
     }

@@ -45,11 +45,11 @@ public sealed class CritterPicker : StackPanel
                 {
                     Width = 44,
                     Height = 40,
-                    Cursor = PointerCursors.Hand,
+                    Cursor = new Cursor(StandardCursorType.Hand),
                     Tag = c,
                     ClipToBounds = true,
                 };
-                TitleOf.Set(tile, c.Title);
+                ToolTip.SetTip(tile, c.Title);
                 var picked = c;
                 // A tile tap must not leak through the Control-click / right-click
                 // handler and bring a context menu up on top of the picker.

@@ -176,7 +176,7 @@ public sealed class DanceOffBoard : PixelControl
         double cell = session.BigCell;
         // Uses the larger BigCell scale, with the centre seven big cells above the floor line.
         var center = new Point(session.ColumnCenterX, session.FloorY - cell * 7);
-        BuddyDrawing.DrawBuddy(context, session.Pose(), center, cell, facingLeft: true, session.Look, session.Lean);
+        BuddyDrawing.DrawBuddy(context, session.Pose(), center, cell, centered: true, session.Look, session.Lean);
         if (session.Combo >= 10)
         {
             // int(Elapsed × 4) changes parity every quarter second, so the note alternates between

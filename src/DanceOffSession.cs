@@ -24,6 +24,8 @@ public sealed class DanceOffSession : GameSession
 {
     public enum Judgement { Perfect, Good, Miss }
 
+    public DanceOffSession(MiniGame game) : base(game) { }
+
     /// <summary>
     /// Time is when the note should be pressed, in elapsed seconds, and Approach is how long it
     /// travels. Judged is set once the note is hit or missed; since this is a struct held in a
@@ -438,12 +440,12 @@ public sealed class DanceOffSession : GameSession
 
     public override void KeyDown(GameKey key)
     {
-        int lane = key switch
+        int lane = key.Kind switch
         {
-            GameKey.Left => 0,
-            GameKey.Down => 1,
-            GameKey.Up => 2,
-            GameKey.Right => 3,
+            GameKeyKind.Left => 0,
+            GameKeyKind.Down => 1,
+            GameKeyKind.Up => 2,
+            GameKeyKind.Right => 3,
             _ => -1,
         };
         if (lane < 0)

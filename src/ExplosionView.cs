@@ -92,7 +92,7 @@ public sealed class ExplosionView : Control
         List<PixelCell> frame = BuddySprite.Cells(pose, look.Skin.Species);
         AxoPalette palette = look.Skin.Palette;
         // Deluxe art shades each cell on its own, so its squares carry their own fills.
-        var soft = palette.Deluxe is { } deluxe ? deluxe.Colors(frame, palette) : null;
+        var soft = palette.Deluxe is { } deluxe ? deluxe.Colors(frame, palette, 0) : null;
         for (int index = 0; index < frame.Count; index++)
         {
             PixelCell cell = frame[index];

@@ -129,7 +129,7 @@ public sealed class FetchBoard : PixelControl
         // 21 cells up it stays at 30%.
         var lift = Math.Max(0.3, 1.0 - session.Hop / (cell * 30));
         DeskPx.Footprint(context, new Point(center.X, session.Floor - cell * 0.2), cell * 12 * lift, cell * 2, cell / 2, 0.2);
-        BuddyDrawing.DrawBuddy(context, session.Pose(), center, cell, look: session.Look, lean: session.Lean);
+        BuddyDrawing.DrawBuddy(context, session.Pose(), center, cell, centered: true, look: session.Look, rotation: session.Lean);
     }
 
     void DrawBall(DrawingContext context)
@@ -194,7 +194,7 @@ public sealed class FetchBoard : PixelControl
 
 
         // The hint shows only while waiting before the first throw.
-        if (session.Phase == GamePhase.Playing && session.Stage == FetchSession.FetchStage.Ready && session.ThrowIndex == 0)
+        if (session.Phase == GamePhase.Playing && session.Stage == FetchSession.FetchStage.Waiting && session.ThrowIndex == 0)
         {
             // The measured width plus 18 serves as a margin: the hint's centre is kept that far
             // from both edges and placed 16 cells above the ball.

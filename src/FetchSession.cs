@@ -442,7 +442,7 @@ public sealed class FetchSession : GameSession
             // Pose squashes the body for 0.1 s after this.
             landedAt = Elapsed;
             AddDust(new Point(BuddyX, Floor), 3);
-            SoundPlayer.Shared.Play(GameSound.Thud, maximum: 6);
+            SoundPlayer.Shared.Play(GameSound.Thud, variant: 6);
         }
     }
 
@@ -544,7 +544,7 @@ public sealed class FetchSession : GameSession
     {
         // Wall hits are counted only before landing.
         if (Landing == null) ++wallHits;
-        SoundPlayer.Shared.Play(GameSound.Boing, maximum: 2);
+        SoundPlayer.Shared.Play(GameSound.Boing, variant: 2);
         AddDust(Ball, 4);
     }
 
@@ -726,7 +726,7 @@ public sealed class FetchSession : GameSession
             ballVelocity = new Vector(HomeSide * Cell * 14, -Cell * 20);
             Stage = FetchStage.Dropping;
             stageTime = 0;
-            SoundPlayer.Shared.Play(GameSound.Point, maximum: Math.Min(7, ThrowIndex));
+            SoundPlayer.Shared.Play(GameSound.Point, variant: Math.Min(7, ThrowIndex));
         }
     }
 

@@ -223,7 +223,7 @@ internal sealed class Scene : PixelControl
             ColorExtensions.Rgb(0.30, 0.55, 0.22));
         // The buddy is drawn 4 px above BirdY, using the session's pose and tilt.
         BuddyDrawing.DrawBuddy(context, session.Pose(), new Point(position.X, position.Y - 4),
-            session.SpriteCell, look: session.Look, rotation: session.Rotation);
+            session.SpriteCell, centered: true, look: session.Look, rotation: session.Rotation);
     }
 
     private void DrawEffects(DrawingContext context)

@@ -153,7 +153,7 @@ public sealed class FlappySession : GameSession
     public override void KeyDown(GameKey key)
     {
         // Only Space and Up flap; any other key is ignored.
-        if (key is GameKey.Space or GameKey.Up) Flap();
+        if (key.Kind is GameKeyKind.Space or GameKeyKind.Up) Flap();
     }
 
     /// <summary>

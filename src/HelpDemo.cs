@@ -262,7 +262,7 @@ public sealed class HelpDemo
                     Pointer = null;
                     if (At(0.3))
                     {
-                        var quirks = BuddyAct.Quirks;
+                        var quirks = BuddyActExtensions.Quirks;
                         // Only non-watch loops count here, so quirks play in order. Loops 0, 1, 3,
                         // 4, 6 map to indices 0, 1, 2, 3, 4.
                         Engine.Perform(quirks[(loops - loops / 3) % quirks.Length]);

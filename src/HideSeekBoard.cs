@@ -100,8 +100,8 @@ public sealed class HideSeekBoard(HideSeekSession session) : PixelControl
             var tilt = session.Stage == default
                 ? spot.Tilt + session.Wiggle
                 : spot.Tilt * (1 - Math.Min(1, amount));
-            BuddyDrawing.DrawBuddy(context, session.Pose(), at, cell, scale: true, tint: session.Look,
-                sway: tilt, camo: spot.Camo, camoAmount: session.CamoAmount);
+            BuddyDrawing.DrawBuddy(context, session.Pose(), at, cell, centered: true, look: session.Look,
+                rotation: tilt, tint: spot.Camo, tintAmount: session.CamoAmount);
 
             if (session.Stage == HideSeekSession.SeekStage.Found)
             {
@@ -133,7 +133,7 @@ public sealed class HideSeekBoard(HideSeekSession session) : PixelControl
         // The buddy's origin sits nine cells left of the arena's middle and three cells above the
         // body top, snapped to whole pixels. The sign goes 5.6 cells below the body top.
         var at = new Point(DeskPx.Snap(session.Arena.Width / 2 - cell * 9), top - cell * 3);
-        BuddyDrawing.DrawBuddy(context, pose, at, cell, tint: session.Look);
+        BuddyDrawing.DrawBuddy(context, pose, at, cell, look: session.Look);
         DeskPx.Pop(context, "No peeking", new(session.Arena.Width / 2, top + cell * 5.6), 5);
     }
 

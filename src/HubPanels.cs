@@ -386,7 +386,7 @@ public sealed class FeedPanel : HubPanel
             var center = new Avalonia.Point(Bounds.Width / 2, top + high / 2);
             // The shake moves the whole pet one scale unit left or right; positions are rounded to
             // keep pixels on whole device units.
-            BuddyDrawing.DrawBuddy(context, state.Pose, new Avalonia.Point(Math.Round(center.X - span / 2 + state.Shake * scale), Math.Round(top + scale * 6)), scale, patternedLook: p.ShownLook);
+            BuddyDrawing.DrawBuddy(context, state.Pose, new Avalonia.Point(Math.Round(center.X - span / 2 + state.Shake * scale), Math.Round(top + scale * 6)), scale, look: p.ShownLook);
             if (state.EatingNow && panel.eating is Treat treat)
             {
                 // The treat steps down toward the mouth

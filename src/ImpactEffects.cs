@@ -99,7 +99,7 @@ public sealed class ImpactEffects : Control
             {
                 // On the floor, the first of the two wide bursts is mirrored by negating scaleX,
                 // so the pair face opposite ways.
-                BuddyMarks.Icon(context, side == WallSide.Bottom ? PixelIcon.BurstWide : PixelIcon.Burst,
+                BuddyMarks.Icon(context, PixelIcon.Burst,
                     layout.Cell * 0.42, p, scale, burstFade, 0,
                     scaleX: side == WallSide.Bottom && p == BurstPoints[0] ? -scale : scale);
             }

@@ -80,19 +80,19 @@ public sealed class LaserBoard : PixelControl
 
         var center = new Point(DeskPx.Snap(ring.Center.X, 2), DeskPx.Snap(ring.Center.Y, 2));
         // The dim outline is drawn 2 px outside and first, so the core ring lands on top of it.
-        DeskPx.Ring(context, center, radius + 2, size: 10, step: 2, Arcade.Outline.Opacity(0.6));
-        DeskPx.Ring(context, center, radius, size: 6, step: 2, Arcade.OnAccent);
+        DeskPx.Ring(context, center, radius + 2, thickness: 10, step: 2, Arcade.Outline.Opacity(0.6));
+        DeskPx.Ring(context, center, radius, thickness: 6, step: 2, Arcade.OnAccent);
 
         // Drains across its life and turns red below 30%.
         var left = Math.Max(0, 1 - (session.Elapsed - ring.Born) / ring.Life);
-        DeskPx.Dots(context, center, radius - 3, dot: 8, count: 12,
+        DeskPx.Dots(context, center, radius - 3, size: 8, count: 12,
             left < 0.3 ? Arcade.Bad : Arcade.Outline, 0, left);
 
         // The faint outer ring, fading while a chain is building.
         if (session.Chain >= 1 && session.Elapsed - session.LastRingTime < session.ChainWindow)
         {
             var waning = 1 - (session.Elapsed - session.LastRingTime) / session.ChainWindow;
-            DeskPx.Dots(context, center, radius + cell * 2.4, dot: 4, count: 32,
+            DeskPx.Dots(context, center, radius + cell * 2.4, size: 4, count: 32,
                 Arcade.OnAccent, 0, waning);
         }
     }
@@ -108,7 +108,7 @@ public sealed class LaserBoard : PixelControl
         var center = new Point(DeskPx.Snap(next.X, 2), DeskPx.Snap(next.Y, 2));
         // The preview uses the full radius, with no grow-in or breathing.
         var radius = DeskPx.Snap(session.RingRadius, 2);
-        DeskPx.Dots(context, center, radius, dot: 4, count: 16,
+        DeskPx.Dots(context, center, radius, size: 4, count: 16,
             Arcade.OnAccent.Opacity(0.45));
     }
 
@@ -178,7 +178,7 @@ public sealed class LaserBoard : PixelControl
             }
             else if (popup.Chain)
             {
-                DeskPx.Box(context, popup.Text, at, scale: 3, opacity: DeskPx.Fade(t));
+                DeskPx.Box(context, popup.Text, at, px: 3, opacity: DeskPx.Fade(t));
             }
             else
             {

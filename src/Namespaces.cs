@@ -7,3 +7,7 @@ namespace FenneFen.Views { }
 namespace FenneFen.Widgets { }
 namespace FenneFen.UI { }
 namespace FenneFen.Shared.Models { }
+namespace FenneFen.Shell { }
+namespace FenneFen.Update { }
+namespace Axolotl { }
+namespace AxolotlArt { }

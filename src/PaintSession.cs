@@ -106,6 +106,61 @@ public sealed class PaintSession : GameSession
         return low + Rng.NextDouble() * (high - low);
     }
 
+    /// <summary>
+    /// The picture cards stand in rows of four from PickerOrigin, PickerGap apart.
+    /// </summary>
+    public Rect PickerRect(int index) => new(
+        PickerOrigin.X + index % 4 * (PickerTile.Width + PickerGap),
+        PickerOrigin.Y + index / 4 * (PickerTile.Height + PickerGap),
+        PickerTile.Width, PickerTile.Height);
+
+    private int? HoverTarget => TargetAt(Pointer);
+
+    /// <summary>
+    /// What a point is over: a picture card while picking, and while painting the back button (-1)
+    /// or a swatch number. Null over anything else.
+    /// </summary>
+    private int? TargetAt(Point? pointer)
+    {
+        if (pointer is not { } point) return null;
+        if (CurrentStage == Stage.Picking)
+            return Enumerable.Range(0, Pictures.Count).Where(index => PickerRect(index).Contains(point)).Cast<int?>().FirstOrDefault();
+        if (CurrentStage != Stage.Painting) return null;
+        if (BackRect.Contains(point)) return -1;
+        return Enumerable.Range(0, Picture.Colors.Length).Where(number => SwatchRect(number).Contains(point)).Cast<int?>().FirstOrDefault();
+    }
+
+    /// <summary>
+    /// A tap picks a picture, goes back to the pictures, picks a colour, or starts a stroke on the
+    /// grid.
+    /// </summary>
+    public override void Press(Point point)
+    {
+        StartLoop();
+        if (CurrentStage == Stage.Picking)
+        {
+            if (TargetAt(point) is { } picture) Start(picture);
+            return;
+        }
+        if (CurrentStage != Stage.Painting) return;
+        switch (TargetAt(point))
+        {
+            case -1:
+                CurrentStage = Stage.Picking;
+                Painted = new List<bool>();
+                SoundPlayer.Shared.Play(GameSound.Select, 0);
+                break;
+            case { } number:
+                Choose(number);
+                break;
+            default:
+                dragging = true;
+                Paint(point);
+                break;
+        }
+        MarkChanged();
+    }
+
     private int? hovered;
 
     public void PointerHover(Point? point)
@@ -175,7 +230,7 @@ public sealed class PaintSession : GameSession
 
     public override Control Board()
     {
-        return new PaintBoard(this);
+        return new PerfectPaintView(this);
     }
 
     public PaintPicture Picture

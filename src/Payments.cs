@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 
@@ -314,7 +315,7 @@ public sealed class Payments : Observable
             // id maps to no product is neither granted nor recorded, so a later fetch sees it
             // again.
             if (!applied.Contains(purchase.Id) && !granted.Any(g => g.id == purchase.Id) &&
-                purchase.Product.Product() is { } product)
+                StoreProductExtensions.Product(purchase.Product) is { } product)
             {
                 granted.Add((purchase.Id, product));
             }

@@ -103,7 +103,7 @@ internal sealed class PerfectPaintView : PixelControl
 	{
 		Size size = session.Arena;
 		context.Fill(new Rect(size), Arcade.Paper);
-		if (session.CurrentStage == PaintSession.Stage.Picker)
+		if (session.CurrentStage == PaintSession.Stage.Picking)
 		{
 			DrawPicker(context, size);
 		}

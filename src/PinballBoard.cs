@@ -304,7 +304,7 @@ public sealed class PinballBoard : PixelControl
             this.session.Phase == GamePhase.Playing ? this.session.Spin : 0);
         if (this.session.Phase == GamePhase.Playing
             && this.session.IsDizzy
-            && this.session.Stage == PinballSession.PinballStage.Ready)
+            && this.session.Stage == PinballSession.PinballStage.Aiming)
         {
             // Three stars, 2.1 radians apart, circle at 6 rad/s on an ellipse 6 cells wide and 1.5
             // tall, 8 cells above the critter.
@@ -369,9 +369,9 @@ public sealed class PinballBoard : PixelControl
                     3,
                     fill: null,
                     ink: null,
-                    back: null,
-                    border: null,
-                    offsetShadow: false,
+                    light: null,
+                    dark: null,
+                    tail: false,
                     opacity: DeskPx.Fade(fraction));
             }
             else
@@ -405,7 +405,7 @@ public sealed class PinballBoard : PixelControl
         // The hint shows only before the first flick, while ready and not dizzy. It sits 13 cells
         // above the critter but never above y 80.
         if (this.session.Phase == GamePhase.Playing
-            && this.session.Stage == PinballSession.PinballStage.Ready
+            && this.session.Stage == PinballSession.PinballStage.Aiming
             && !this.session.IsDizzy
             && this.session.Flicks == 0)
         {

@@ -22,6 +22,8 @@ public sealed class ShellsSession : GameSession
 {
     public enum Stage { Placing, Shuffling, Choosing, Reveal }
 
+    public ShellsSession(MiniGame game) : base(game) { }
+
     /// <summary>
     /// Every random choice is drawn from this one generator, so a seeded Random repeats the same
     /// cookie cup, swaps, feints and crumbs: the cookie cup, the swap pairs, feints and crumb
@@ -88,7 +90,7 @@ public sealed class ShellsSession : GameSession
     /// </summary>
     public override void Prepare()
     {
-        if (Phase != SessionPhase.Ready) return;
+        if (Phase != GamePhase.Ready) return;
         Slots = new List<int> { 0, 1, 2 };
         CookieCup = 1;
         CurrentStage = Stage.Choosing;

@@ -612,7 +612,7 @@ public sealed class TagBoard : PixelControl
                          cell * 12, cell * 2, cell / 2);
 
         var buddy = session.Pose();
-        BuddyDrawing.DrawBuddy(context, buddy, session.Position, cell, callouts: true, look: session.Look, lean: session.Lean);
+        BuddyDrawing.DrawBuddy(context, buddy, session.Position, cell, centered: true, look: session.Look, rotation: session.Lean);
 
         // The wind-up cue, floating just above it while it's spinning up to bolt.
         if (play && session.IsWindingUp)
@@ -654,7 +654,7 @@ public sealed class TagBoard : PixelControl
                 double life = (session.Elapsed - popup.Time) / 0.9;
                 DeskPx.Pop(context, popup.Text,
                            new Point(popup.Point.X, popup.Point.Y - DeskPx.Rise(life, 50, 2)),
-                           4, fade: DeskPx.Fade(life));
+                           4, opacity: DeskPx.Fade(life));
             }
     }
 }

@@ -420,7 +420,7 @@ public sealed class TreatsSession : GameSession
         {
             var mix = DeskRandom.Unit(Rng);
             // Treat mix: cookie 42%, apple 30%, fish 18%, worm 10%.
-            var treat = mix < 0.42 ? Treat.Cookie : mix < 0.72 ? Treat.Apple : mix < 0.9 ? Treat.Fish : Treat.Worm;
+            var treat = mix < 0.42 ? Treat.Cookie : mix < 0.72 ? Treat.Apple : mix < 0.9 ? Treat.Fish : Treat.Cake;
             kind = new Kind(KindTag.Treat, treat);
         }
         var inset = Cell * 8;

@@ -19,6 +19,50 @@ public sealed partial class UpdateNoticeView : PixelPanelBox
     public TextBlock DetailText { get; }
     public IReadOnlyList<PixelLabelButton> Buttons { get; }
 
+    /// <summary>
+    /// A release on offer gets Download and Later, a ready one Restart and Later, a download in
+    /// progress no button, and the up-to-date and failed notices a single OK.
+    /// </summary>
+    public UpdateNoticeView(UpdateNoticeKind kind, Action<UpdateRelease> onDownload, Action<UpdateRelease> onLater,
+        Action onDone, Action<UpdateRelease> onRestart)
+        : base(null, raised: true)
+    {
+        Kind = kind;
+        DetailText = new TextBlock
+        {
+            Text = Detail,
+            FontFamily = ArcadeFonts.Body,
+            FontSize = 11,
+            Foreground = new SolidColorBrush(Arcade.InkSoft),
+            MaxWidth = 240,
+            TextWrapping = TextWrapping.Wrap,
+        };
+        Buttons = kind switch
+        {
+            UpdateNoticeKind.Available available =>
+            [
+                new PixelLabelButton("Download", action: () => onDownload(available.Release)),
+                new PixelLabelButton("Later", PixelButtonKind.Secondary, action: () => onLater(available.Release)),
+            ],
+            UpdateNoticeKind.Ready ready =>
+            [
+                new PixelLabelButton("Restart", action: () => onRestart(ready.Release)),
+                new PixelLabelButton("Later", PixelButtonKind.Secondary, action: () => onLater(ready.Release)),
+            ],
+            UpdateNoticeKind.Downloading => [],
+            _ => [new PixelLabelButton("OK", action: onDone)],
+        };
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        foreach (var button in Buttons) row.Children.Add(button);
+        var text = new StackPanel { Spacing = 6, Children = { new PixelText(Title, 2, wrap: 240), DetailText, row } };
+        Child = new StackPanel
+        {
+            Orientation = Avalonia.Layout.Orientation.Horizontal,
+            Spacing = 10,
+            Children = { new BuddySpriteView(Pose, 3, GameProgress.Shared.ShownLook), text },
+        };
+    }
+
     public string Title => Kind switch
     {
         UpdateNoticeKind.Available available => $"FenneFen {available.Release.Version.Text} is out",

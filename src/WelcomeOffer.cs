@@ -49,7 +49,7 @@ public static class WelcomeOffer
     public static PremiumPlan? ClaimedPlan =>
         PremiumPlanExtensions.AllCases
             .Cast<PremiumPlan?>()
-            .FirstOrDefault(p => PremiumPlanExtensions.RawValue(p!.Value) == Saved.String(PlanKey));
+            .FirstOrDefault(p => p!.Value.RawValue == Saved.String(PlanKey));
 
     /// True while the beta runs, the offer is neither shown nor used, the
     /// user has no paid tier, and payments aren't switched off.
@@ -67,10 +67,10 @@ public static class WelcomeOffer
     public static void MarkShown() => Saved.Set(ShownKey, true);
 
     /// Half the plan's monthly price, in cents.
-    public static int OfferCents => PremiumPlanExtensions.Cents(Plan) / 2;
+    public static int OfferCents => Plan.Cents / 2;
 
     /// The offer's first-month price, for the card and the welcome line.
-    public static string OfferPriceText => OfferCents.Dollars();
+    public static string OfferPriceText => StoreProductExtensions.Dollars(OfferCents);
 
     /// The offer price for the first month, then the plan's monthly price.
     public static string OfferLine =>

@@ -75,7 +75,7 @@ public sealed class WhackBoard(WhackSession session) : PixelControl
                     * 6 * Math.Max(0, 1 - (session.Elapsed - mole.BonkTime) * 2)
                 : 0;
             BuddyDrawing.DrawBuddy(context, session.PoseFor(mole), center, cell,
-                facingRight: true, look: mole.Golden ? golden : session.Look, push: push);
+                centered: true, look: mole.Golden ? golden : session.Look, rotation: push);
             if (mole.Golden && mole.Stage != WhackSession.MoleStage.Bonked)
             {
                 // Repeats three times a second, sliding the sparkle from 5 cells to 2 cells right
