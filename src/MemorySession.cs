@@ -168,6 +168,35 @@ public sealed partial class MemorySession : GameSession
         return list;
     }
 
+    /// <summary>
+    /// The cell of a card: rows of Columns cards from GridOrigin, Gap apart.
+    /// </summary>
+    public Rect CardRect(int index) => new(
+        GridOrigin.X + index % Columns * (CardSize.Width + Gap),
+        GridOrigin.Y + index / Columns * (CardSize.Height + Gap),
+        CardSize.Width, CardSize.Height);
+
+    /// <summary>
+    /// Lays out a fresh shuffled board for the current Level with its full clock, and shows every
+    /// face for PeekTime; the first swap comes SwapEvery after the peek.
+    /// </summary>
+    private void Deal()
+    {
+        Cards = Shuffled(Enumerable.Range(0, Columns * Rows).Select(index => new Card(index % PairCount)));
+        open = [];
+        pendingFlip = null;
+        hideAt = null;
+        CurrentSlide = null;
+        ClearedAt = null;
+        Pairs = 0;
+        BoardMisses = 0;
+        BoardTime = BoardClock;
+        ClockLeft = BoardClock;
+        PeekUntil = Elapsed + PeekTime;
+        nextSwapAt = SwapEvery is { } every ? Elapsed + PeekTime + every : null;
+        SoundPlayer.Shared.Play(GameSound.Select);
+    }
+
     /// <summary>A card's drawing offset while it slides from its partner's cell into its own, with a
     /// slight arc; zero for every other card and once the slide ends.</summary>
     public Vector SlideOffset(int index)
