@@ -38,10 +38,10 @@ public static class CapsuleInk
     public static readonly (int col, int row)[] SealedStars = { (5, 2), (3, 3), (6, 4) };
 
     /// <summary>
-    /// LimitedMachine.Eight has its own trio; every other machine gets the teal colours, as
+    /// LimitedMachine.Accessories has its own trio; every other machine gets the teal colours, as
     /// outline, shell and lip.
     /// </summary>
-    public static (Color outline, Color shell, Color lip) Body(LimitedMachine machine) => machine == LimitedMachine.Eight
+    public static (Color outline, Color shell, Color lip) Body(LimitedMachine machine) => machine == LimitedMachine.Accessories
         ? (ColorExtensions.Hex(0x9DB4DC), ColorExtensions.Hex(0x5A79AD), ColorExtensions.Hex(0x3A5585))
         : (TealLight, Teal, TealDeep);
 

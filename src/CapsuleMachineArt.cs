@@ -49,6 +49,13 @@ public sealed class CapsuleMachineArt : PixelControl
 		set { px = value; Changed(); }
 	}
 
+	/// <summary>A new px changes both the size asked for and every cell.</summary>
+	private void Changed()
+	{
+		InvalidateMeasure();
+		InvalidateVisual();
+	}
+
 	/// <summary>
 	/// At the default px of 4 this asks for 160 by 168.
 	/// </summary>
@@ -127,7 +134,7 @@ public sealed class CapsuleMachineArt : PixelControl
 		// The side and top colors then cover the middle of these outline rows, leaving one outline
 		// cell at each end.
 		Box(16, 1, 8, 1, outline);
-		(Color top, Color side, Color dark) = CapsuleInk.Body(machine!);
+		(Color top, Color side, Color dark) = CapsuleInk.Body(machine.GetValueOrDefault());
 		Box(17, 1, 6, 1, side);
 		Box(18, 0, 4, 1, top);
 

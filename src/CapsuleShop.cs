@@ -359,11 +359,11 @@ public sealed class CapsuleShop : Observable
         switch (result.Item)
         {
             case CapsuleItem.SkinItem s:
-                // The item is granted with unlockShown false.
-                Progress.Grant(s.Skin, unlockShown: false);
+                // The item is granted without putting it on.
+                Progress.Grant(s.Skin, equip: false);
                 break;
             case CapsuleItem.OutfitItem o:
-                Progress.Grant(o.Outfit, unlockShown: false);
+                Progress.Grant(o.Outfit, equip: false);
                 break;
         }
     }

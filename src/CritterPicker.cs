@@ -6,6 +6,7 @@
  * Activate callback that picks it without any pointer input.
  */
 using Avalonia.Controls;
+using Avalonia.Input;
 
 namespace FenneFen;
 

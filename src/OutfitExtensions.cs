@@ -87,6 +87,8 @@ public static partial class OutfitExtensions
         public bool IsAnime => outfit is Outfit.CatEarHeadphones or Outfit.SakuraHairpin
             or Outfit.FoxMask or Outfit.NinjaHeadband or Outfit.SpiritWisps;
 
+        public bool IsEvent => outfit.EventRarity is not null;
+
         /// <summary>Event-exclusive outfits carry a fixed commemorative rarity.</summary>
         public Rarity? EventRarity => outfit switch
         {

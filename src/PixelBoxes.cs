@@ -18,7 +18,7 @@ namespace FenneFen;
 /// The word scramble screen: the drawn arena behind, with the word field and the shuffle, skip and enter
 /// buttons laid over it.
 /// </summary>
-sealed class ScrambleView : Panel
+sealed class ScrambleBoard : Panel
 {
     readonly ScrambleSession session;
     readonly ScrambleArena canvas;
@@ -40,7 +40,7 @@ sealed class ScrambleView : Panel
 
     public TextBox Field { get { return @field; } }
 
-    public ScrambleView(ScrambleSession session)
+    public ScrambleBoard(ScrambleSession session)
     {
         this.session = session;
 
@@ -419,6 +419,27 @@ sealed partial class ScrambleArena : PixelControl
         }
         context.DrawBox(rect, 2, TileFace, TileLine, Colors.White, TileFaceDark);
         context.DrawPixelText(letter.ToString(), new Point(rect.Center.X, rect.Center.Y + 1), 4, TileInk);
+    }
+
+    /// <summary>
+    /// The word's tiles in a row: tiles already typed sit pressed 4 pixels down, and hint tiles get
+    /// a gold ring.
+    /// </summary>
+    void DrawTiles(DrawingContext context)
+    {
+        bool[] used = session.UsedMask;
+        List<int> hints = session.HintTiles;
+        for (int i = 0; i < session.Letters.Length; i++)
+        {
+            Point center = ScrambleLayout.TileCenter(i, session.Letters.Length);
+            Size size = ScrambleLayout.TileSize;
+            Rect rect = new(center.X - size.Width / 2, center.Y - size.Height / 2 + (used[i] ? 4 : 0), size.Width, size.Height - 4);
+            if (hints.Contains(i))
+            {
+                context.DrawBox(rect.Inflate(4), 2, Arcade.Gold, TileLine, null, null);
+            }
+            DrawTile(session.Letters[i], rect, used[i], context);
+        }
     }
 
     /// <summary>Solved tiles are tossed up and fall away as they fade; the popups rise above the critter.</summary>

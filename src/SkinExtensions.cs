@@ -159,6 +159,8 @@ public static partial class SkinExtensions
         // Launch exclusivity is decided only by species, so all skins of a launch species share
         // it.
         public bool IsLaunchExclusive => skin.Species.IsLaunchExclusive;
+        // The launch-day critters and the two launch exclusives: every kind with a launch rarity.
+        public bool IsEvent => skin.Species.LaunchRarity is not null;
         // Gives the badge text "Launch" for launch-exclusive skins and null for all others.
         public string? ExclusiveTitle => skin.IsLaunchExclusive ? "Launch" : null;
         public bool HasArt => skin.Species.IsDrawn || skin.IsEvent;

@@ -11,10 +11,10 @@ namespace FenneFen;
 
 public static class StoreGroupExtensions
 {
-    public static StoreGroup[] AllCases => System.Enum.GetValues<StoreGroup>();
-
     extension(StoreGroup group)
     {
+        public static StoreGroup[] AllCases => System.Enum.GetValues<StoreGroup>();
+
         // Bundles and any group not named above share the last title.
         public string Title => group switch
         {
@@ -191,7 +191,7 @@ public static class StoreProductExtensions
     public static string Dollars(int cents) => $"${cents / 100}.{cents % 100:00}";
 
     /// <summary>The products of a group that are on sale.</summary>
-    public static StoreProduct[] Products(StoreGroup group) =>
+    public static StoreProduct[] Products(this StoreGroup group) =>
         AllCases.Where(p => p.Group == group && p.OnSale).ToArray();
 
     /// <summary>The product for a store id string, if we sell it.</summary>
