@@ -279,4 +279,19 @@ public sealed class TenTiming
     // The size of one result card and the gap between cards.
     public static readonly Size Card = new(78, 84);
     public static readonly Size Gap = new(10, 12);
+
+    /// <summary>
+    /// A card's frame: up to five cards a row, the rows centred in size, so ten cards sit in two
+    /// rows of five.
+    /// </summary>
+    public Rect Frame(int index, int count, Size size)
+    {
+        int columns = Math.Clamp(count, 1, 5);
+        int rows = (count + columns - 1) / columns;
+        double width = columns * Card.Width + (columns - 1) * Gap.Width;
+        double height = rows * Card.Height + (rows - 1) * Gap.Height;
+        double x = (size.Width - width) / 2 + index % columns * (Card.Width + Gap.Width);
+        double y = (size.Height - height) / 2 + index / columns * (Card.Height + Gap.Height);
+        return new Rect(RevealPixels.Snap(x), RevealPixels.Snap(y), Card.Width, Card.Height);
+    }
 }
