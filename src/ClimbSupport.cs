@@ -7,7 +7,7 @@ using Avalonia.Media;
 
 namespace FenneFen;
 
-internal static class ClimbSupport
+internal static class ClimbArt
 {
     public static Color? ColorFor(char key) => key switch
     {
@@ -18,7 +18,7 @@ internal static class ClimbSupport
     /// <summary>
     /// Spring and any other unlisted kind use the same three colours as Normal.
     /// </summary>
-    public static (Color Top, Color Light, Color Dark) Colors(ClimbSession.Kind kind) => kind switch
+    public static (Color Platform, Color Highlight, Color Depth) Colors(ClimbSession.Kind kind) => kind switch
     {
         ClimbSession.Kind.Normal => (ColorExtensions.Rgb(0.45, 0.78, 0.4), ColorExtensions.Rgb(0.66, 0.9, 0.52), ColorExtensions.Rgb(0.3, 0.55, 0.28)),
         ClimbSession.Kind.Moving => (ColorExtensions.Rgb(0.4, 0.64, 0.94), ColorExtensions.Rgb(0.62, 0.8, 1), ColorExtensions.Rgb(0.25, 0.42, 0.7)),

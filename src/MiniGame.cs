@@ -306,6 +306,38 @@ public static class MiniGameExtensions
         => score <= 0 ? 0
             : System.Math.Min(game.MaxCoins, System.Math.Max(1, score * game.CoinsPerPoint / System.Math.Max(1, game.PointsPerCoin)));
 
+    // A fresh session that plays the game.
+    public static GameSession MakeSession(this MiniGame game) => game switch
+    {
+        MiniGame.Fetch => new FetchSession(game),
+        MiniGame.Treats => new TreatsSession(game),
+        MiniGame.Whack => new WhackSession(game),
+        MiniGame.HideSeek => new HideSeekSession(game),
+        MiniGame.Laser => new LaserSession(game),
+        MiniGame.Tag => new TagSession(game),
+        MiniGame.Pinball => new PinballSession(game),
+        MiniGame.Bubbles => new BubblesSession(game),
+        MiniGame.DanceOff => new DanceOffSession(game),
+        MiniGame.Jump => new JumpSession(game),
+        MiniGame.Flappy => new FlappySession(game),
+        MiniGame.Stack => new StackSession(game),
+        MiniGame.Snake => new SnakeSession(game),
+        MiniGame.Breakout => new BreakoutSession(game),
+        MiniGame.Asteroids => new AsteroidsSession(game),
+        MiniGame.Climb => new ClimbSession(game),
+        MiniGame.Kart => new KartSession(game),
+        MiniGame.Fishing => new FishingSession(game),
+        MiniGame.Simon => new SimonSession(game),
+        MiniGame.Memory => new MemorySession(game),
+        MiniGame.Shells => new ShellsSession(game),
+        MiniGame.Trivia => new TriviaSession(game),
+        MiniGame.TwentyQuestions => new TwentyQuestionsSession(game),
+        MiniGame.Scramble => new ScrambleSession(game),
+        MiniGame.Paint => new PaintSession(game),
+        MiniGame.Rps => new RPSSession(game),
+        _ => new GoodnightSession(game)
+    };
+
     // All the games of one kind, in the order they are listed.
-    public static MiniGame[] Games(GameKind kind) => AllCases.Where(g => g.Kind == kind).ToArray();
+    public static MiniGame[] Games(this GameKind kind) => AllCases.Where(g => g.Kind == kind).ToArray();
 }

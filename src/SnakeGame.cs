@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Media;
+using bn = FenneFen.SnakeArt;
 
 namespace FenneFen;
 
