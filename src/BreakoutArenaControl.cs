@@ -206,7 +206,7 @@ internal sealed class BreakoutArenaControl : PixelControl
                 // brighten with the index; sizes snap to even values from 6 to 14, for example
                 // n=3, i=2 gives 0.75 and a 12px square.
                 var fraction = (double)(i + 1) / (ball.Trail.Count + 1);
-                var size = ScrollUtil.Round((6 + fraction * 8) / 2) * 2;
+                var size = PixelKit.Round((6 + fraction * 8) / 2) * 2;
                 context.Fill(new Rect(old.X - size / 2, old.Y - size / 2, size, size),
                     skin.Body.Opacity(fraction * 0.35));
             }
@@ -259,10 +259,10 @@ internal sealed class BreakoutArenaControl : PixelControl
                 // Half-length is the lane base (22, 15 or 8) times the scale, snapped to 4px, plus
                 // a 0, 4 or 8px flicker that changes with the band, the lane and FireAge*30; for
                 // example lane 0 in the bottom band gets 8px plus flicker.
-                var lengthPx = ScrollUtil.Round((22 - lane * 7) * width / 4) * 4 + ((band * 7 + phase + lane * 3) % 3 * 4);
+                var lengthPx = PixelKit.Round((22 - lane * 7) * width / 4) * 4 + ((band * 7 + phase + lane * 3) % 3 * 4);
                 // The rect is twice the half-length wide, centred on FireX with its left edge
                 // snapped to 4px; lanes paint body, gill, then belly, narrowest on top.
-                var rect = new Rect(ScrollUtil.Round((session.FireX - lengthPx) / 4) * 4, y - 8, lengthPx * 2, 8);
+                var rect = new Rect(PixelKit.Round((session.FireX - lengthPx) / 4) * 4, y - 8, lengthPx * 2, 8);
                 context.Fill(rect, colors[lane].Opacity(life));
             }
             y -= 8;

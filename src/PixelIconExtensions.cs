@@ -117,7 +117,7 @@ public static class PixelIconExtensions
     }
 
     /// <summary>What a key means, or null for `.` and unknown keys.</summary>
-    public static Color? ColorFor(char key) => key switch
+    public static Color? ColorFor(this char key) => key switch
     {
         'R' => Rgb(0.90, 0.27, 0.30),
         'r' => Rgb(0.70, 0.16, 0.22),
