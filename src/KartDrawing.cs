@@ -276,7 +276,7 @@ internal static class KartDrawing
         string text = session.Dnf ? "Out of time" : session.Place == 1 ? "You win" : $"{session.Ordinal(session.Place)} place";
         // Sizes the card to the text at 4 pixels per font unit, rounded to an even width, plus a
         // 48 margin, with a floor of 240; a text width of 50 gives 200 + 48 = 248.
-        double width = Math.Max(240, Math.Round(PixelFont.Width(text) * 4 / 2, MidpointRounding.AwayFromZero) * 2 + 48);
+        double width = Math.Max(240, Math.Round(PixelFont.Width(text) * 4 / 2.0, MidpointRounding.AwayFromZero) * 2 + 48);
         Rect box = new Rect(size.Width / 2 - width / 2, size.Height / 2 - 34, width, 68);
         PixelDrawing.DrawPixelBox(context, box, 2, Arcade.Paper, null, true, null, null, true);
         PixelDrawing.DrawPixelText(context, text, new Point(box.Center.X, box.Center.Y - 1), 4, Arcade.Ink);
