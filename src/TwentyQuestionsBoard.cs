@@ -415,7 +415,7 @@ public sealed class TwentyQuestionsBoard : Panel
         }
 
         var stack = new StackPanel { Spacing = 8 };
-        stack.Children.Add(new PixelRule(null, dashed: true));
+        stack.Children.Add(new PixelRule(null, dotted: true));
 
         foreach (var (turn, index) in last)
         {
