@@ -21,7 +21,7 @@ public abstract record AchievementBadge
 
 /// <summary>Hand-drawn pictures for badges that have no pixel icon or treat of their
 /// own.</summary>
-public static class TrophyArt
+public static partial class TrophyArt
 {
     /// <summary>A round outline crossed by a diagonal stroke.</summary>
     public static readonly string[] Invisible =

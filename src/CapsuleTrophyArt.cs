@@ -5,7 +5,7 @@
 namespace FenneFen;
 
 /// <summary>Pixel art for the capsule trophy, one string per row.</summary>
-public static class CapsuleTrophyArt
+public static partial class TrophyArt
 {
     public static string[] Capsule => [
         "...KKKKK..Y.",
