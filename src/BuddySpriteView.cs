@@ -121,6 +121,21 @@ public sealed partial class BuddySpriteView : Control
             DrawAccessories(context, pose, cell, look);
     }
 
+    /// <summary>
+    /// The grid in the look's colours, one cell-sized square apiece; speckled skins paint their
+    /// speckle spots over the body colour.
+    /// </summary>
+    private static void DrawPlain(DrawingContext context, BuddyPose pose, double cell, Look look)
+    {
+        var speckle = look.Skin.Speckle;
+        foreach (var item in BuddySprite.Cells(pose, look.Skin.Species))
+        {
+            var color = speckle is { } spot && item.Color == CellColor.Body && BuddySprite.IsSpeckle(item.X, item.Y)
+                ? spot : look.ColorFor(item.Color);
+            PixelPaint.FillRect(context, new(item.X * cell, item.Y * cell, cell, cell), color);
+        }
+    }
+
     private static void DrawAccessories(DrawingContext context, BuddyPose pose, double cell, Look look)
     {
         foreach (var accessory in BuddySprite.AccessoryCells(pose, look))

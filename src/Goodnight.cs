@@ -551,6 +551,17 @@ internal sealed partial class GoodnightBoard : PixelControl
         return rects;
     }
 
+    /// <summary>The critter standing on its base point, grown by the breath about its feet.</summary>
+    private void DrawFenneFen(DrawingContext context)
+    {
+        var size = BuddySprite.SizeFor(Cell);
+        var grow = Matrix.CreateTranslation(-fennefenBase.X, -fennefenBase.Y) * Matrix.CreateScale(session.Scale, session.Scale)
+            * Matrix.CreateTranslation(fennefenBase.X, fennefenBase.Y);
+        using (context.PushTransform(grow))
+            BuddyDrawing.DrawBuddy(context, session.Pose(), new Point(fennefenBase.X - size.Width / 2, fennefenBase.Y - size.Height),
+                Cell, session.Look);
+    }
+
     private void DrawBlanket(DrawingContext context, Avalonia.Size size)
     {
         // The bottom extends 20 px past the arena so the blanket runs off the lower edge.
