@@ -64,7 +64,7 @@ public static class WelcomeGuide
             new ChatControllerProbe(pet.Chat),
             new ArcadeWindowProbe(Games),
             new SettingsWindowProbe(SettingsWindow),
-            sendableOfferAvailable: fromLaunchQueue && WelcomeOffer.IsAvailable);
+            hasOffer: fromLaunchQueue && WelcomeOffer.IsAvailable);
         Tour = tour;
         tour.Start();
     }

@@ -86,3 +86,12 @@ public static class BuddyClock
     private static IDisposable DefaultAfter(double seconds, Action action) =>
         DispatcherTimer.RunOnce(action, TimeSpan.FromSeconds(Math.Max(0.001, seconds)));
 }
+
+/// <summary>Seconds on the monotonic clock that window and scroll animations measure against;
+/// unlike BuddyClock.Now, tests cannot swap it.</summary>
+public static class ReferenceClock
+{
+    private static readonly System.Diagnostics.Stopwatch Started = System.Diagnostics.Stopwatch.StartNew();
+
+    public static double Seconds => Started.Elapsed.TotalSeconds;
+}

@@ -123,6 +123,9 @@ public sealed partial class BuddyController : ICritterWindow
     public bool IsThrown => isThrown;
     public bool IsDragging => isDragging;
 
+    /// <summary>True while a throw or an eased move is carrying the sprite.</summary>
+    public bool IsMoving => isThrown || targetOrigin is not null;
+
     /// <summary>Whether a display link is currently driving the buddy.</summary>
     public bool HasDisplayLink => displayLink is not null;
 
@@ -611,6 +614,13 @@ public sealed partial class BuddyController : ICritterWindow
         }
         UpdateClickThrough(mouse, PointerReason.Show);
         Engine.React(BuddyAct.Appear);
+    }
+
+    /// <summary>A right click, or a Ctrl or Meta click, on the buddy: the chat opens or closes.</summary>
+    public void RightClick()
+    {
+        if (OnInvisibleClick is { } click && IsInvisible) click();
+        else Chat.Toggle();
     }
 
     public void OpenChat()

@@ -61,7 +61,7 @@ public enum HandoverChoice { Focus, TakeOver, AskToQuit }
 
 public enum HandoverResult { Focused, TookOver, StillRunning }
 
-public enum GuideButton { None, Next, Done }
+public enum GuideButton { None, Next, Done, Advance = Next }
 
 public enum GuideEdge { Top, Bottom, Leading, Trailing }
 
@@ -70,7 +70,7 @@ public enum GuidePause
     ChatClosed, ChatSettling, MenuOpen, SettingsClosed, SettingsSettling, ArcadeClosed, Blocked
 }
 
-public enum GuidePhase { Pet, Chat, Settings, Arcade, Rest }
+public enum GuidePhase { Pet, Chat, Settings, Arcade, Rest, Intro = Pet }
 
 public enum GuideSettingsRow { Critter, Effort, Sounds, Premium }
 
