@@ -19,6 +19,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Easing = FenneFen.ChatEasing;
 
 namespace FenneFen;
 

@@ -30,7 +30,8 @@ public enum ChatActivity { None, Thinking, Talking }
 public enum ChatIconKind
 {
     SquarePencil, Storefront, GameController, Gear, XMark, VideoSlash, Camera, CameraFill,
-    ArrowUp, StopFill, ChevronDown, ExclamationCircle, Photo
+    ArrowUp, StopFill, ChevronDown, ExclamationCircle, Photo, PhotoBadgePlus,
+    Stop = StopFill, PhotoOnRectangle = Photo
 }
 
 public enum ChatPurpose { Chat, Game }
