@@ -168,6 +168,74 @@ public sealed class ChatView : Panel
     public bool IsAnimating => animationTimer != null;
 
     /// <summary>
+    /// Builds the fixed parts once: the bubble body, and over it a column of header, rule, message
+    /// list, attachment chip, allowance line, input bar and AI line, with the menu, feedback and
+    /// tip layers above the column. Changes from the model, the feedback state, the settings, the
+    /// name, the look and the theme variant then rebuild only the parts that show them.
+    /// </summary>
+    public ChatView(ChatModel model, AppSettings? settings = null)
+    {
+        this.model = model;
+        this.settings = settings ?? AppSettings.Shared;
+        petName = PetName.Current;
+        shownLength = this.settings.ResponseLength;
+        shownEffort = this.settings.AnswerEffort;
+
+        background = new BubbleBackground();
+        headerHost = new Panel { Margin = new Thickness(12, 10, 12, 8) };
+        ruleLine = new Border { Height = 1 };
+        list = new StackPanel { Spacing = 8, Margin = new Thickness(12, 10) };
+        scroll = new ScrollViewer { Content = list, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        chipHost = new Panel { Margin = new Thickness(12, 0, 12, 6), IsVisible = false };
+        allowance = new TextBlock { FontSize = 11, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) };
+        inputField = new TextBox();
+        foreach (var state in new[] { "", ":pointerover", ":focus" }) inputField.Styles.Add(PlainFieldStyle(state));
+        cameraButton = new CircleButton(28);
+        sendButton = new CircleButton(28);
+        inputBar = new Border { CornerRadius = new CornerRadius(16), BorderThickness = new Thickness(1), Padding = new Thickness(6, 4), Margin = new Thickness(12, 0, 12, 4) };
+        aiLine = new TextBlock { Text = AiLine, FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
+        column = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,*,Auto,Auto,Auto,Auto") };
+        Control[] parts = [headerHost, ruleLine, scroll, chipHost, allowance, inputBar, aiLine];
+        for (var row = 0; row < parts.Length; row++)
+        {
+            Grid.SetRow(parts[row], row);
+            column.Children.Add(parts[row]);
+        }
+        menuLayer = new Panel { IsHitTestVisible = false };
+        feedbackHost = new Panel { IsVisible = false };
+        tipLayer = new Canvas { IsHitTestVisible = false };
+        innerHost = new Panel();
+        innerHost.Children.Add(column);
+        innerHost.Children.Add(menuLayer);
+        innerHost.Children.Add(feedbackHost);
+        innerHost.Children.Add(tipLayer);
+        scaleTransform = new ScaleTransform(1, 1);
+        content = new Panel { Margin = new Thickness(OuterPadding), RenderTransform = scaleTransform };
+        content.Children.Add(background);
+        content.Children.Add(innerHost);
+        Children.Add(content);
+        BuildInput();
+
+        model.PropertyChanged += (_, e) => ModelChanged(e.PropertyName);
+        model.Feedback.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ReplyFeedback.ScreenOpen)) RebuildFeedbackScreen();
+            else RebuildList();
+        };
+        this.settings.PropertyChanged += (_, e) => SettingsChanged(e.PropertyName);
+        PetName.DidChange += NameChanged;
+        GameProgress.Shared.PropertyChanged += (_, _) =>
+        {
+            if (GameProgress.Shared.ShownLook != theme?.Look) ThemeChanged();
+        };
+        if (Application.Current is { } app) app.ActualThemeVariantChanged += VariantChanged;
+        AttachedToVisualTree += (_, _) => loaded = true;
+        ThemeChanged();
+        RebuildFeedbackScreen();
+        ApplyPresentation();
+    }
+
+    /// <summary>
     /// Style for the TextBox template's PART_BorderElement: transparent background, no border, no
     /// border brush, so the theme's box chrome disappears. Passing ":pointerover" or ":focus" adds
     /// that pseudo-class to the selector; any other string matches the plain state.
