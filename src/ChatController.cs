@@ -172,6 +172,22 @@ public sealed partial class ChatController
         return roomRight >= roomLeft ? BubbleSide.Right : BubbleSide.Left;
     }
 
+    /// <summary>
+    /// Where the panel goes so its tail's point touches the sprite's side at head height, kept
+    /// inside the visible area. The anchor is in screen pixels and the panel's size in points.
+    /// </summary>
+    public static PixelPoint Origin(ChatAnchor anchor, BubbleSide side)
+    {
+        double width = Size.Width * anchor.Scale, height = Size.Height * anchor.Scale;
+        double tailX = side == BubbleSide.Right ? ChatView.OuterPadding : Size.Width - ChatView.OuterPadding;
+        double tailY = Size.Height - ChatView.OuterPadding - ChatView.TailFromBottom;
+        double x = (side == BubbleSide.Right ? anchor.Sprite.Right : anchor.Sprite.Left) - tailX * anchor.Scale;
+        double y = anchor.HeadY - tailY * anchor.Scale;
+        x = Math.Clamp(x, anchor.Visible.Left, Math.Max(anchor.Visible.Left, anchor.Visible.Right - width));
+        y = Math.Clamp(y, anchor.Visible.Top, Math.Max(anchor.Visible.Top, anchor.Visible.Bottom - height));
+        return new PixelPoint((int)Math.Round(x), (int)Math.Round(y));
+    }
+
     void ChooseSide()
     {
         // Without an anchor, Model.Side keeps its previous value, and Place likewise leaves the

@@ -109,7 +109,8 @@ public enum BuddyAct
     /// idle pool.
     /// </summary>
     Giggle, Hop, Wink, Stretch, Yawn, LookAround, Hum, Dance, Sneeze, Bounce,
-    Nod, Shrug, Cheese, Appear, Reform, Boing, Flip, Snuggle
+    Nod, Shrug, Cheese, Appear, Reform, Boing, Flip, Snuggle,
+    Happy = Hop
 }
 
 public static class BuddyActExtensions

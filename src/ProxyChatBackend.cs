@@ -356,6 +356,10 @@ public sealed class ProxyChatBackend : ChatBackend
         BadImage,
         TooManyShots,
         Refused,
+        SignedOut,
+        Unauthorized,
+        Outdated,
+        TooLarge,
     }
 
     /// <summary>
@@ -368,7 +372,8 @@ public sealed class ProxyChatBackend : ChatBackend
     }
 
     /// <summary>
-    /// Unknown or missing codes fall back on the status: null with 502 gives Unavailable, and null
+    /// Unknown or missing codes fall back on the status: 401, 413 and 426 name their own failures,
+    /// null with 502 gives Unavailable, and null
     /// with 400 gives Broken. Stream errors pass 200, so an unknown code inside the stream always
     /// becomes Broken.
     /// </summary>
@@ -387,7 +392,18 @@ public sealed class ProxyChatBackend : ChatBackend
         "refused" => Failure.Refused,
         "interrupted" or "empty_reply" or "upstream_unavailable"
             or "server_misconfigured" => Failure.Unavailable,
-        _ => status >= 500 ? Failure.Unavailable : Failure.Broken,
+        "signed_out" => Failure.SignedOut,
+        "unauthorized" => Failure.Unauthorized,
+        "outdated" => Failure.Outdated,
+        "too_large" => Failure.TooLarge,
+        _ => status switch
+        {
+            401 => Failure.Unauthorized,
+            413 => Failure.TooLarge,
+            426 => Failure.Outdated,
+            >= 500 => Failure.Unavailable,
+            _ => Failure.Broken,
+        },
     };
 
     /// <summary>
@@ -598,6 +614,10 @@ public sealed class ProxyChatBackend : ChatBackend
                 => "I couldn't look at that screenshot. Take it again, or send your message without it.",
             Failure.TooManyShots => TooManyShots,
             Failure.Refused => "Let's try a different one.",
+            Failure.SignedOut => "You're signed out of chat. Restart FenneFen to sign in again.",
+            Failure.Unauthorized => "The chat server didn't recognise this copy of FenneFen. Restart it, then try again.",
+            Failure.Outdated => "This version of FenneFen is too old to chat. Update it from the tray, then try again.",
+            Failure.TooLarge => "That's too big to send in one go. Try fewer or smaller screenshots.",
             _ => "Something went wrong on my end. Try again.",
         };
     }
