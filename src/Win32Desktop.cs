@@ -855,6 +855,25 @@ public sealed partial class Win32Desktop : IDesktop
     }
 
     /// <summary>
+    /// Every monitor, through MonitorFound; the screen at the origin stands in when none can be
+    /// described.
+    /// </summary>
+    public unsafe IReadOnlyList<DesktopScreen> Screens()
+    {
+        var screens = new List<DesktopScreen>();
+        var handle = GCHandle.Alloc(screens);
+        try
+        {
+            Native.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, &MonitorFound, GCHandle.ToIntPtr(handle));
+        }
+        finally
+        {
+            handle.Free();
+        }
+        return screens.Count > 0 ? screens : [ScreenAt(default)];
+    }
+
+    /// <summary>
     /// Enumeration callback: param is a GCHandle to the list that collects the screens, and
     /// returning 1 continues to the next monitor.
     /// </summary>
@@ -1349,6 +1368,51 @@ public sealed partial class Win32Desktop : IDesktop
         return 1;
     }
 
+    /// <summary>Every top-level window, front to back, through WindowFound.</summary>
+    internal static unsafe List<IntPtr> AllTopLevelWindows()
+    {
+        var windows = new List<IntPtr>();
+        var handle = GCHandle.Alloc(windows);
+        try
+        {
+            Native.EnumWindows(&WindowFound, GCHandle.ToIntPtr(handle));
+        }
+        finally
+        {
+            handle.Free();
+        }
+        return windows;
+    }
+
+    /// <summary>Listens for foreground changes anywhere on the desktop, for FrontWindowChanged.</summary>
+    private unsafe void InstallFrontHook()
+    {
+        frontWatcher = this;
+        frontHook = Native.SetWinEventHook(Native.EVENT_SYSTEM_FOREGROUND, Native.EVENT_SYSTEM_FOREGROUND, 0,
+            &ForegroundChanged, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
+    }
+
+    /// <summary>
+    /// Keeps the show-event hook on this process's windows while any of them should be hidden or
+    /// still owes an affinity change, and removes it otherwise.
+    /// </summary>
+    private unsafe void WatchShownWindows()
+    {
+        bool wanted = hideAll || hiddenWindows.Count > 0 || staleAffinity.Count > 0;
+        if (wanted && captureHook == 0)
+        {
+            captureWatcher = this;
+            captureHook = Native.SetWinEventHook(Native.EVENT_OBJECT_SHOW, Native.EVENT_OBJECT_SHOW, 0,
+                &OwnObjectEvent, (uint)Environment.ProcessId, 0, Native.WINEVENT_OUTOFCONTEXT);
+        }
+        else if (!wanted && captureHook != 0)
+        {
+            Native.UnhookWinEvent(captureHook);
+            captureHook = 0;
+            if (ReferenceEquals(captureWatcher, this)) captureWatcher = null;
+        }
+    }
+
     /// <summary>
     /// Holds one window's wanted extended-style bits and writes them either through Avalonia's
     /// compose callback or straight to the handle.
@@ -1458,6 +1522,23 @@ public sealed partial class Win32Desktop : IDesktop
     /// </summary>
     private static partial class NoActivate
     {
+        /// <summary>
+        /// Guards the window's handle once it exists, installing the UI thread's CBT hook with the
+        /// first guarded window; a closed window is let go.
+        /// </summary>
+        public static unsafe void Guard(Avalonia.Controls.Window window)
+        {
+            if (window.TryGetPlatformHandle()?.Handle is not { } hwnd || hwnd == 0)
+            {
+                window.Opened += (_, _) => Guard(window);
+                return;
+            }
+            if (!windows.Add(hwnd)) return;
+            window.Closed += (_, _) => windows.Remove(hwnd);
+            if (hook == 0)
+                hook = Native.SetWindowsHookEx(Native.WH_CBT, &CbtProc, 0, Native.GetCurrentThreadId());
+        }
+
         private const int HCBT_ACTIVATE = 5;
         private const int HCBT_SETFOCUS = 9;
         /// <summary>
