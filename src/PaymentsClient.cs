@@ -10,7 +10,7 @@ namespace FenneFen;
 // The links are used only when they always start at Stripe, over HTTPS.
 public sealed class PaymentsClient(string installID)
 {
-    public string Base { get; init; } = "https://chat-proxy.example";
+    public string Base { get; init; } = ProxyChatBackend.BaseURL;
     public string InstallID { get; } = installID;
     /// <summary>
     /// Because Send is init-only, callers can swap in a transport that returns prepared responses

@@ -26,7 +26,10 @@ namespace FenneFen;
 
 public sealed class ProxyChatBackend : ChatBackend
 {
-    public const string BaseURL = "https://chat-proxy.example";
+    /// <summary>The proxy's address: FENNEFEN_PROXY when set, which points a run at a stand-in.</summary>
+    public static string BaseURL => Environment.GetEnvironmentVariable(BaseURLKey) is { Length: > 0 } set ? set : "https://chat-proxy.example";
+
+    public const string BaseURLKey = "FENNEFEN_PROXY";
 
     /// <summary>
     /// HttpRequest sends this exact string as the Authorization header on every request.

@@ -101,6 +101,8 @@ public static class UpdateCheck
     /// </summary>
     internal static bool? NetworkOverride { get; set; }
 
+    /// <summary>A loopback feed named by the override may be reached on any system.</summary>
     public static bool MayReachNetwork =>
-        NetworkOverride ?? MayReachNetworkFor(OperatingSystem.IsWindows(), AppEnvironment.IsTest, AppEnvironment.IsDemo);
+        NetworkOverride ?? (UpdateFeed.TestFeed() != null
+            || MayReachNetworkFor(OperatingSystem.IsWindows(), AppEnvironment.IsTest, AppEnvironment.IsDemo));
 }
