@@ -1,0 +1,26 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+
+[assembly: AvaloniaTestApplication(typeof(FenneFen.Tests.TestApp))]
+
+namespace FenneFen.Tests;
+
+/// <summary>The app on the headless platform, and a pump that runs its dispatcher until a condition holds.</summary>
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public static bool Pump(Func<bool> done, double seconds = 5)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) return false;
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        return true;
+    }
+}
