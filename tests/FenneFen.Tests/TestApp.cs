@@ -12,6 +12,18 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>Waits on the dispatcher's own loop, so its timers run too.</summary>
+    public static async Task<bool> Wait(Func<bool> done, double seconds = 5)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > until) return false;
+            await Task.Delay(10);
+        }
+        return true;
+    }
+
     public static bool Pump(Func<bool> done, double seconds = 5)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
