@@ -11,8 +11,8 @@ if [ ! -f "$here/.cert/cert.pem" ]; then
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
     -keyout "$here/.cert/key.pem" -out "$here/.cert/cert.pem" 2>/dev/null
 fi
-python3 "$here/proxy_server.py" 8443 "$here/.cert/cert.pem" "$here/.cert/key.pem" "$@" &
-python3 "$here/update_server.py" 8480 "${UPDATE_VERSION:-99.0.0}" &
+python3 "$here/proxy_server.py" 8443 "$here/.cert/cert.pem" "$here/.cert/key.pem" "$@" >"$here/.cert/proxy.log" 2>&1 &
+python3 "$here/update_server.py" 8480 "${UPDATE_VERSION:-99.0.0}" >"$here/.cert/update.log" 2>&1 &
 echo "export FENNEFEN_PROXY=https://localhost:8443"
 echo "export SSL_CERT_FILE=$here/.cert/cert.pem"
 echo "export FENNEFEN_UPDATE_FEED=http://127.0.0.1:8480/version.json"
