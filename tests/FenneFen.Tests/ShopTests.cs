@@ -34,3 +34,21 @@ public class ShopTests
         Assert.Equal(1.0, odds.Tiers.Sum(odds.Chance), 6);
     }
 }
+
+public class RevealTests
+{
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task TheRevealPlaysThroughAShopRebuildAndOffersDrawAgain()
+    {
+        var ev = CapsuleEvent.All.First();
+        var result = new CapsuleResult(CapsuleTier.Rare, ev.ItemsIn(LimitedMachine.Critters).First(), true, 0);
+        var reveal = new CapsuleReveal([result], ev, LimitedMachine.Critters, () => { }, () => { });
+        var window = new Avalonia.Controls.Window { Content = reveal };
+        window.Show();
+        await TestApp.Wait(() => reveal.T > 1, 3);
+        reveal.SetResults([result], ev, LimitedMachine.Critters);
+        Assert.True(reveal.T > 1);
+        Assert.True(await TestApp.Wait(() => reveal.Finished, 5));
+        window.Close();
+    }
+}
