@@ -1,0 +1,174 @@
+using Avalonia;
+using Avalonia.Headless.XUnit;
+using Xunit;
+
+namespace FenneFen.Tests;
+
+public class ArcadeRuleTests
+{
+    private static bool StepUntil(GameSession session, Func<bool> done, double limit = 30, double dt = 0.02)
+    {
+        for (double t = 0; t < limit; t += dt)
+        {
+            if (done()) return true;
+            session.Elapsed += dt;
+            session.Update(dt);
+        }
+        return done();
+    }
+
+    [AvaloniaFact]
+    public void BubblesPopForPointsAndTwentyEscapesEndTheRound()
+    {
+        var session = new BubblesSession(MiniGame.Bubbles) { Rng = new Random(2) };
+        session.Begin();
+        var small = new BubblesSession.Bubble(new Point(300, 200), 0, 0, session.Cell * 3, false, 0.5, 0, -1);
+        session.AddBubble(small);
+        int worth = session.PointsFor(small);
+        session.Press(new Point(300, 200));
+        Assert.Equal(worth, session.Score);
+        Assert.Equal(1, session.Popped);
+        session.Press(new Point(5, 5));
+        Assert.Equal(0, session.Combo);
+        for (int i = 0; i < BubblesSession.MaxMisses; i++)
+            session.AddBubble(new BubblesSession.Bubble(new Point(300, -100), 0, 0, 10, false, 0.5, 0, -1));
+        session.Elapsed += 0.01;
+        session.Update(0.01);
+        Assert.Equal(BubblesSession.MaxMisses, session.Misses);
+        Assert.Equal(GamePhase.Over, session.Phase);
+    }
+
+    [AvaloniaFact]
+    public void TheSnakeTurnsButNeverReversesEatsABerryAndCrashesIntoTheWall()
+    {
+        var session = new SnakeSession(MiniGame.Snake);
+        session.Begin();
+        session.KeyDown(GameKey.Left);
+        Assert.Empty(session.Queue);
+        var food = session.Food;
+        session.KeyDown(food.Y < 11 ? GameKey.Up : GameKey.Down);
+        while (session.Score == 0 && !session.Crashed)
+        {
+            var head = session.Body[0];
+            if (head.Y == food.Y && session.Queue.Count == 0 && session.Direction is SnakeSession.Heading.Up or SnakeSession.Heading.Down)
+                session.KeyDown(food.X < head.X ? GameKey.Left : GameKey.Right);
+            StepUntil(session, () => session.Body[0] != head, 1, 0.01);
+        }
+        Assert.Equal(1, session.Score);
+        Assert.Equal(1, session.Growth);
+        Assert.True(StepUntil(session, () => session.Crashed));
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+    }
+
+    [AvaloniaFact]
+    public void AStackedSlabIsTrimmedToTheOverlapAndAMissTopplesTheTower()
+    {
+        var session = new StackSession(MiniGame.Stack);
+        session.Begin();
+        var top = session.Slabs[^1];
+        Assert.True(StepUntil(session, () => session.Moving.Center >= top.Center + 40, 5, 0.005));
+        double offset = session.Moving.Center - top.Center;
+        session.Press(default);
+        Assert.True(StepUntil(session, () => session.Slabs.Count == 2, 1, 0.005));
+        Assert.Equal(top.Width - offset, session.Slabs[^1].Width, 3);
+        Assert.Equal(1, session.Score);
+        Assert.True(StepUntil(session, () => session.SpawnAge > 0.25, 1, 0.005));
+        session.Press(default);
+        Assert.True(StepUntil(session, () => session.Missed, 1, 0.005));
+        Assert.Equal(2, session.Slabs.Count);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+    }
+
+    [AvaloniaFact]
+    public void AWhackedHeadScoresAGoldenFiveADecoyCostsThreeAndTimeEndsTheRound()
+    {
+        var session = new WhackSession(MiniGame.Whack) { Rng = new Random(3) };
+        session.Begin();
+        session.Moles.Clear();
+        var golden = new WhackSession.Mole(2, true, false, WhackSession.MoleStage.Up, 1, 0, 5, 0);
+        session.AddMole(golden);
+        session.Press(session.CenterOf(golden));
+        Assert.Equal(5, session.Score);
+        Assert.Equal(1, session.Bonks);
+        session.Elapsed += 1;
+        var decoy = new WhackSession.Mole(5, false, true, WhackSession.MoleStage.Up, 1, 0, 5, 0);
+        session.AddMole(decoy);
+        session.Press(session.CenterOf(decoy));
+        Assert.Equal(2, session.Score);
+        Assert.Equal(0, session.Combo);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, WhackSession.Duration + 1, 0.05));
+    }
+
+    [AvaloniaFact]
+    public void AMemoryMissCostsClockTimeAndAClearedBoardDealsTheNextLevel()
+    {
+        var session = new MemorySession(MiniGame.Memory) { Rng = new Random(5) };
+        session.Begin();
+        Assert.True(StepUntil(session, () => !session.Peeking, 5));
+        double clock = session.ClockLeft;
+        int other = session.Cards.FindIndex(c => c.Face != session.Cards[0].Face);
+        session.Press(session.CardRect(0).Center);
+        session.Press(session.CardRect(other).Center);
+        Assert.Equal(1, session.Misses);
+        Assert.Equal(clock - session.MissCost, session.ClockLeft, 3);
+        Assert.True(StepUntil(session, () => !session.Cards[0].Up, 2));
+        for (int face = 0; face < MemorySession.PairCount; face++)
+            foreach (var index in Enumerable.Range(0, session.Cards.Count).Where(i => session.Cards[i].Face == face).ToList())
+                session.Flip(index);
+        Assert.Equal(MemorySession.PairCount, session.Pairs);
+        Assert.True(session.Score > 10 * MemorySession.PairCount);
+        Assert.True(StepUntil(session, () => session.Level == 2, 2));
+    }
+
+    [AvaloniaFact]
+    public void SimonGrowsThePatternByOneAndAWrongPadEndsTheGame()
+    {
+        var session = new SimonSession(MiniGame.Simon) { Rng = new Random(6) };
+        session.Begin();
+        Assert.True(StepUntil(session, () => session.CurrentStage == SimonSession.Stage.Input, 5));
+        session.Press(session.PadRect(session.Sequence[0]).Center);
+        Assert.Equal(1, session.Score);
+        Assert.True(StepUntil(session, () => session.CurrentStage == SimonSession.Stage.Input, 5));
+        Assert.Equal(2, session.Sequence.Count);
+        session.Press(session.PadRect((session.Sequence[0] + 1) % 4).Center);
+        Assert.Equal(SimonSession.Stage.Wrong, session.CurrentStage);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+        Assert.Equal(1, session.Score);
+    }
+
+    [AvaloniaFact]
+    public void TheClimberScoresHeightBouncesOnTheFloorAndFallsWithoutPlatforms()
+    {
+        var session = new ClimbSession(MiniGame.Climb) { Rng = new Random(8) };
+        session.Begin();
+        StepUntil(session, () => false, 1.2, 0.01);
+        Assert.False(session.Falling);
+        Assert.Equal((int)(session.HeightClimbed / 20), session.Score);
+        Assert.True(session.Score > 0);
+        session.Platforms.Clear();
+        Assert.True(StepUntil(session, () => session.Falling, 5, 0.01));
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2, 0.01));
+    }
+
+    [AvaloniaFact]
+    public void APaintedPictureEndsWithANeatnessScoreThatSmudgesLower()
+    {
+        var session = new PaintSession(MiniGame.Paint);
+        session.Begin();
+        session.Press(session.PickerRect(0).Center);
+        Assert.Equal(PaintSession.Stage.Painting, session.CurrentStage);
+        var cells = session.Picture.Cells;
+        var wrong = Enumerable.Range(0, cells.Length).Where(i => cells[i] is int n && n != session.Selected).Take(2).ToList();
+        foreach (var index in wrong) session.PaintCell(index);
+        Assert.False(session.Painted[wrong[0]]);
+        for (int number = 0; number < session.Picture.Colors.Length; number++)
+        {
+            session.Choose(number);
+            for (int index = 0; index < cells.Length; index++)
+                if (cells[index] == number) session.PaintCell(index);
+        }
+        Assert.Equal(PaintSession.Stage.Done, session.CurrentStage);
+        Assert.Equal(PaintSession.NeatScore(2), session.Score);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 4));
+    }
+}
