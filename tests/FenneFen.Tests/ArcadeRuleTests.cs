@@ -171,4 +171,85 @@ public class ArcadeRuleTests
         Assert.Equal(PaintSession.NeatScore(2), session.Score);
         Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 4));
     }
+
+    [AvaloniaFact]
+    public void FetchScoresEachReturnedThrowIgnoresADropAndEndsAfterEightThrows()
+    {
+        var session = new FetchSession(MiniGame.Fetch) { Rng = new Random(9) };
+        session.Begin();
+        var ball = session.Ball;
+        session.Press(ball);
+        session.Elapsed += 0.05;
+        session.Release(ball);
+        Assert.Equal(FetchSession.FetchStage.Dropping, session.Stage);
+        Assert.Equal(0, session.ThrowIndex);
+        for (int toss = 1; toss <= FetchSession.ThrowsPerGame; toss++)
+        {
+            Assert.True(StepUntil(session, () => session.Stage == FetchSession.FetchStage.Waiting, 20));
+            ball = session.Ball;
+            session.Press(ball);
+            session.Elapsed += 0.05;
+            session.Release(new Point(ball.X + 40, ball.Y - 40));
+            Assert.Equal(FetchSession.FetchStage.Flying, session.Stage);
+            Assert.True(StepUntil(session, () => session.ThrowIndex == toss, 20));
+            Assert.True(session.Score >= 40 * toss);
+        }
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 20));
+    }
+
+    [AvaloniaFact]
+    public void ACaughtTreatScoresItsValueAndACaughtBombTakesTheOnlyLife()
+    {
+        var session = new TreatsSession(MiniGame.Treats) { Rng = new Random(10) };
+        session.Begin();
+        session.Items.Clear();
+        double slot = session.Floor - session.Cell * 13;
+        session.AddItem(new TreatsSession.Item(session.BuddyX, slot - 1, 200, 0, 0, new TreatsSession.Kind(TreatsSession.KindTag.Treat, Treat.Fish)));
+        session.Elapsed += 0.02;
+        session.Update(0.02);
+        Assert.Equal(TreatsSession.Value(Treat.Fish), session.Score);
+        Assert.Equal(1, session.Caught);
+        session.Items.Clear();
+        session.AddItem(new TreatsSession.Item(session.BuddyX, slot - 1, 200, 0, 0, new TreatsSession.Kind(TreatsSession.KindTag.Bomb)));
+        session.Elapsed += 0.02;
+        session.Update(0.02);
+        Assert.Equal(0, session.Lives);
+        Assert.True(session.IsOver);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+    }
+
+    [AvaloniaFact]
+    public void LaserRingsPayMoreInAChainAndAnExpiredRingBreaksIt()
+    {
+        var session = new LaserSession(MiniGame.Laser) { Rng = new Random(11) };
+        session.Begin();
+        session.PlaceRing(session.Position);
+        StepUntil(session, () => session.Rings == 1, 0.1, 0.01);
+        Assert.Equal(10, session.Score);
+        session.PlaceRing(session.Position);
+        StepUntil(session, () => session.Rings == 2, 0.1, 0.01);
+        Assert.Equal(25, session.Score);
+        Assert.Equal(2, session.Chain);
+        var far = new Point(session.Position.X < 320 ? 600 : 40, session.Position.Y < 240 ? 420 : 100);
+        session.PlaceRing(far);
+        Assert.True(StepUntil(session, () => session.Expired == 1, 10));
+        Assert.Equal(0, session.Chain);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, LaserSession.Duration + 1, 0.05));
+    }
+
+    [AvaloniaFact]
+    public void ATagScoresByTheRoundAWhiffLocksOutAndTimeEndsTheChase()
+    {
+        var session = new TagSession(MiniGame.Tag) { Rng = new Random(12) };
+        session.Begin();
+        session.Press(session.Position);
+        Assert.Equal(2, session.Score);
+        Assert.Equal(2, session.Round);
+        session.Press(session.Position);
+        Assert.Equal(1, session.Tags);
+        Assert.True(StepUntil(session, () => session.IsFree, 3));
+        session.Press(new Point(session.Position.X + 300 > 600 ? session.Position.X - 300 : session.Position.X + 300, session.Position.Y));
+        Assert.Equal(1, session.Whiffs);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, TagSession.Duration + 1, 0.05));
+    }
 }
