@@ -104,7 +104,7 @@ public sealed class DanceOffSession : GameSession
     /// <summary>
     /// Must be assigned before SetUp, which draws the whole chart from it.
     /// </summary>
-    public Random Rng { get; set; } = null!;
+    public Random Rng { get; set; } = new();
     public List<double> BeatTimes { get; private set; } = null!;
     public List<Note> Notes { get; private set; } = null!;
     public List<Popup> Popups { get; private set; } = null!;

@@ -252,4 +252,128 @@ public class ArcadeRuleTests
         Assert.Equal(1, session.Whiffs);
         Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, TagSession.Duration + 1, 0.05));
     }
+
+    [AvaloniaFact]
+    public void ADanceStepOnTheBeatIsPerfectAndAnUnplayedNoteIsAMiss()
+    {
+        var session = new DanceOffSession(MiniGame.DanceOff);
+        session.Begin();
+        var first = session.Notes[0];
+        Assert.True(StepUntil(session, () => session.Elapsed >= first.Time, 10, 0.01));
+        session.KeyDown(first.Lane switch { 0 => GameKey.Left, 1 => GameKey.Down, 2 => GameKey.Up, _ => GameKey.Right });
+        Assert.Equal(1, session.Perfects);
+        Assert.Equal(300, session.Score);
+        var next = session.Notes.First(n => !n.Judged);
+        Assert.True(StepUntil(session, () => session.Elapsed > next.Time + session.GoodWindow + 0.02, 10, 0.01));
+        Assert.True(session.Misses >= 1);
+        Assert.Equal(0, session.Combo);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, session.SongLength + 1, 0.05));
+    }
+
+    [AvaloniaFact]
+    public void APinballFlickScoresTheTargetItHitsAShortPullIsCancelledAndFiveFlicksEndTheGame()
+    {
+        var session = new PinballSession(MiniGame.Pinball) { Rng = new Random(13) };
+        session.Begin();
+        var start = session.Position;
+        session.Press(start);
+        session.Release(new Point(start.X + 5, start.Y));
+        Assert.Equal(0, session.Flicks);
+        Assert.Equal(PinballSession.PinballStage.Aiming, session.Stage);
+        session.Targets[0] = session.Targets[0] with { Center = new Point(start.X, start.Y - 80), Drift = default };
+        session.Press(start);
+        session.Release(new Point(start.X, start.Y + session.MaxPull));
+        Assert.True(StepUntil(session, () => session.Stage == PinballSession.PinballStage.Aiming, 10));
+        Assert.True(session.Score >= 100);
+        for (int flick = 0; flick < 10 && !session.IsEnding; flick++)
+        {
+            session.Press(session.Position);
+            session.Release(new Point(session.Position.X, session.Position.Y + session.MaxPull));
+            Assert.True(StepUntil(session, () => session.Stage == PinballSession.PinballStage.Aiming, 10));
+        }
+        Assert.True(session.Flicks >= PinballSession.FlicksPerGame);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+    }
+
+    [AvaloniaFact]
+    public void FindingThePetScoresTheTimeLeftAMissCostsASecondAndTenRoundsEndTheGame()
+    {
+        var session = new HideSeekSession(MiniGame.HideSeek) { Rng = new Random(14) };
+        session.Begin();
+        Assert.True(StepUntil(session, () => session.CurrentSpot != null && session.CurtainTime == null, 3));
+        var spot = session.CurrentSpot!.Value;
+        double left = session.TimeLeft;
+        session.Press(new Point(spot.Hit.Center.X < 320 ? 620 : 20, spot.Hit.Center.Y < 240 ? 470 : 90));
+        Assert.Equal(1, session.Misses);
+        Assert.Equal(left - HideSeekSession.MissPenalty, session.TimeLeft, 3);
+        session.Press(spot.Hit.Center);
+        Assert.Equal(1, session.Found);
+        Assert.Equal((int)session.TimeLeft + 1 + 3, session.Score);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 150, 0.05));
+        Assert.Equal(1, session.Found);
+    }
+
+    [AvaloniaFact]
+    public void AsteroidsScoresTimeSurvivedAndARockHitEndsTheFlight()
+    {
+        var session = new AsteroidsSession(MiniGame.Asteroids) { Rng = new Random(15) };
+        session.Begin();
+        Assert.True(StepUntil(session, () => { session.Rocks.Clear(); return session.Survived >= 2; }, 3));
+        Assert.Equal((int)(session.Survived * 10) + session.StarPoints, session.Score);
+        session.Rocks.Add(new AsteroidsSession.Rock { Position = session.Position, Radius = 20, Shape = [], Art = [] });
+        session.Elapsed += 0.02;
+        session.Update(0.02);
+        Assert.True(session.Crashed);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
+    }
+
+    [AvaloniaFact]
+    public void AFishIsCaughtByKeepingItInTheZoneAndAnUnansweredBiteGetsAway()
+    {
+        var session = new FishingSession(MiniGame.Fishing) { Rng = new Random(16) };
+        session.Begin();
+        session.Press(default);
+        StepUntil(session, () => false, 0.5);
+        session.Release(default);
+        Assert.Equal(FishingSession.Stage.Casting, session.CurrentStage);
+        Assert.True(StepUntil(session, () => session.CurrentStage == FishingSession.Stage.Bite, 30));
+        session.Press(default);
+        session.Release(default);
+        Assert.True(StepUntil(session, () =>
+        {
+            if (session.FishY > session.ZoneY + session.ZoneSize / 2) session.Held.Add(GameKey.Space);
+            else session.Held.Remove(GameKey.Space);
+            return session.CurrentStage != FishingSession.Stage.Reeling;
+        }, 60));
+        Assert.Equal(FishingSession.Stage.Caught, session.CurrentStage);
+        Assert.Equal(1, session.Catches);
+        Assert.True(session.Score > 0);
+        session.Held.Clear();
+        Assert.True(StepUntil(session, () => session.CurrentStage == FishingSession.Stage.Idle, 5));
+        session.Press(default);
+        session.Release(default);
+        Assert.True(StepUntil(session, () => session.CurrentStage == FishingSession.Stage.Bite, 30));
+        Assert.True(StepUntil(session, () => session.CurrentStage == FishingSession.Stage.Escaped, 2));
+        Assert.Equal(1, session.Catches);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 200, 0.05));
+    }
+
+    [AvaloniaFact]
+    public void GoodnightWalksThroughFiveBreathsAndEndsAsleep()
+    {
+        var session = new GoodnightSession(MiniGame.Goodnight);
+        session.Begin();
+        Assert.Equal(GoodnightSession.Step.Settle, session.CurrentStep);
+        StepUntil(session, () => session.Elapsed >= GoodnightSession.Lead + 1, 10, 0.05);
+        Assert.Equal(GoodnightSession.Step.Inhale, session.CurrentStep);
+        StepUntil(session, () => session.Elapsed >= GoodnightSession.Lead + GoodnightSession.Inhales[0] + 1, 10, 0.05);
+        Assert.Equal(GoodnightSession.Step.Hold, session.CurrentStep);
+        StepUntil(session, () => session.Elapsed >= GoodnightSession.Starts[1] - 1, 20, 0.05);
+        Assert.Equal(GoodnightSession.Step.Exhale, session.CurrentStep);
+        Assert.Equal(0, session.Cycle);
+        StepUntil(session, () => session.Elapsed >= GoodnightSession.BreathingEnd + 1, 100, 0.05);
+        Assert.Equal(GoodnightSession.Step.Sleep, session.CurrentStep);
+        Assert.Equal(GamePhase.Playing, session.Phase);
+        Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, GoodnightSession.Ending + 1, 0.05));
+    }
 }
