@@ -1,10 +1,14 @@
 """Runs the chat and payments stand-ins over HTTPS on this machine.
 
+Reply ratings and tags posted to /api/feedback are kept, one JSON row a line, in
+stubs/.feedback.jsonl.
+
 The app reaches both at one address, FENNEFEN_PROXY, and keeps its own rule that the address is
 https, so this serves TLS with the certificate and key given (see run.sh, which makes a
 self-signed pair for localhost that the app is told to trust through SSL_CERT_FILE).
 Usage: proxy_server.py PORT CERT KEY [--fail CODE]
 """
+import os
 import ssl
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -27,6 +31,10 @@ class Handler(BaseHTTPRequestHandler):
         if path == "/api/chat":
             self.close_connection = True
             chat_proxy.handle(self, body)
+        elif path == "/api/feedback":
+            with open(os.path.join(os.path.dirname(__file__), ".feedback.jsonl"), "ab") as log:
+                log.write(body + b"\n")
+            payments.send(self, 200, {"ok": True})
         elif not payments.handle(self, path, query, body):
             payments.send(self, 404, {"error": "not_found"})
 
