@@ -78,4 +78,25 @@ public class ChatTests
         Assert.True(CrisisCheck.HasMarker("[[CRI", cut: true));
         Assert.False(CrisisCheck.HasMarker("[[CRI", cut: false));
     }
+
+    [AvaloniaFact]
+    public async Task ARatedDownReplyOpensItsFormAndTheChosenTagsAreSent()
+    {
+        var model = Model(new TestBackend("A comet is a snowball in space."));
+        var sent = new List<FeedbackEvent>();
+        model.Feedback.SendFeedback = sent.Add;
+        model.Input = "What is a comet?";
+        model.Send();
+        Assert.True(await TestApp.Wait(() => !model.IsBusy && Reply(model) is not null));
+        var reply = Reply(model)!.Id;
+        model.Perform(new ReplyAction.Rate(ReplyRating.Down), reply);
+        Assert.Equal(reply, model.Feedback.FormID);
+        Assert.Equal(("rating", "down"), (sent[^1].Kind, sent[^1].Rating));
+        model.Perform(new ReplyAction.Submit(new ReplyFeedbackDraft { Tags = [FeedbackTag.TooLong] }), reply);
+        Assert.Null(model.Feedback.FormID);
+        Assert.Equal(("tags", "too_long"), (sent[^1].Kind, sent[^1].Tags.Single()));
+        model.Perform(new ReplyAction.Rate(ReplyRating.Down), reply);
+        Assert.Null(model.Feedback.RatingOf(reply));
+        Assert.Equal(("none", "down"), (sent[^1].Rating, sent[^1].Previous));
+    }
 }

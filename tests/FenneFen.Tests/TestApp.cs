@@ -10,7 +10,7 @@ namespace FenneFen.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>Waits on the dispatcher's own loop, so its timers run too.</summary>
     public static async Task<bool> Wait(Func<bool> done, double seconds = 5)
