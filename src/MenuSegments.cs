@@ -52,7 +52,7 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
         // Holds the last hovered value for the whole row. It starts as current and is shared by
         // every segment's handlers, not kept per segment.
         T? current1 = current;
-        var row = new Grid();
+        var row = new Avalonia.Controls.Primitives.UniformGrid { Rows = 1 };
         foreach (var item in tabs)
         {
             PlainButton Plain()

@@ -1,3 +1,4 @@
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Xunit;
 
@@ -98,5 +99,22 @@ public class ChatTests
         model.Perform(new ReplyAction.Rate(ReplyRating.Down), reply);
         Assert.Null(model.Feedback.RatingOf(reply));
         Assert.Equal(("none", "down"), (sent[^1].Rating, sent[^1].Previous));
+    }
+
+    [AvaloniaFact]
+    public void TheLengthMenuSetsItsChoicesSideBySideAndAClickPicksTheOneUnderThePointer()
+    {
+        var picked = new List<ResponseLength>();
+        var lengths = Enum.GetValues<ResponseLength>();
+        var window = new Avalonia.Controls.Window
+        {
+            Width = 300, Height = 60,
+            Content = new MenuSegments<ResponseLength>(lengths, l => l.Title, lengths[^1], picked.Add, _ => { }),
+        };
+        window.Show();
+        window.MouseDown(new Avalonia.Point(20, 30), Avalonia.Input.MouseButton.Left);
+        window.MouseUp(new Avalonia.Point(20, 30), Avalonia.Input.MouseButton.Left);
+        Assert.Equal([lengths[0]], picked);
+        window.Close();
     }
 }
