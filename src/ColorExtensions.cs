@@ -72,7 +72,7 @@ public static class ArcadeColorExtensions
         ArcadeColor.Invert => Arcade.Dynamic(0xFFFFFF, 0x1A1A1A),
         ArcadeColor.Panel => ColorExtensions.Hex(0xFFFDF8),
         ArcadeColor.White => ColorExtensions.Hex(0xFFFFFF),
-        ArcadeColor.Cream => ColorExtensions.Hex(0xFFF4D6),
+        ArcadeColor.Cream => Arcade.Ink,
         ArcadeColor.Red => Arcade.Dynamic(0xD64541, 0xF07A6E),
         ArcadeColor.Tomato => ColorExtensions.Hex(0xE5553B),
         ArcadeColor.Ember => ColorExtensions.Hex(0xE07A3B),
