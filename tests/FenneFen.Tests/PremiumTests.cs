@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Xunit;
 
@@ -44,5 +45,25 @@ public class PremiumTests
         button.IsEnabled = false;
         button.PerformClick();
         Assert.Equal(1, clicks);
+    }
+
+    [AvaloniaFact]
+    public void AQuietPixelButtonTakesAClickAnywhereInItsBox()
+    {
+        int clicks = 0;
+        var window = new Avalonia.Controls.Window
+        {
+            Width = 100, Height = 60,
+            Content = new PixelButton(new Avalonia.Controls.Panel { Width = 40, Height = 20 }, PixelButtonKind.Quiet, PixelButtonTone.Normal, 1.5, () => clicks++)
+            {
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+            },
+        };
+        window.Show();
+        window.MouseDown(new Avalonia.Point(20, 10), Avalonia.Input.MouseButton.Left);
+        window.MouseUp(new Avalonia.Point(20, 10), Avalonia.Input.MouseButton.Left);
+        Assert.Equal(1, clicks);
+        window.Close();
     }
 }
