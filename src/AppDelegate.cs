@@ -89,6 +89,7 @@ public sealed class AppDelegate
         // games.Start runs.
         games.Buddy = pet;
         pet.IsArcadeShowing = () => games.IsArcadeShowing;
+        GamesController.ArcadeVisibilityChanged += pet.ArcadeVisibilityChanged;
         games.OnOpenSettings = OpenSettings;
         games.Start();
 
