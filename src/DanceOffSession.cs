@@ -116,7 +116,7 @@ public sealed class DanceOffSession : GameSession
     public int Misses { get; private set; }
 
     /// <summary>Lane to elapsed time the key was last pressed, for the receptors.</summary>
-    public Dictionary<int, double> Pressed { get; private set; } = null!;
+    public Dictionary<int, double> Pressed { get; private set; } = new();
 
     /// <summary>The critter's dance move.</summary>
     public int? DanceLane { get; private set; }

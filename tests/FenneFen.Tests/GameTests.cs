@@ -1,3 +1,4 @@
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Xunit;
 
@@ -23,7 +24,10 @@ public class GameTests
         {
             model.Open(game);
             Assert.Equal(game, model.Session!.Game);
-            Assert.NotNull(model.Session.Board());
+            var window = new Avalonia.Controls.Window { Width = 480, Height = 360, Content = model.Session.Board() };
+            window.Show();
+            Assert.NotNull(window.CaptureRenderedFrame());
+            window.Close();
         }
         model.Close();
         Assert.Null(model.Session);
