@@ -199,10 +199,12 @@ public sealed class AchievementPopup
         // The first Follow places the window before it appears, using the card's measured size
         // because the window has no bounds yet.
         Follow();
+        // The shown window's bounds may still be a new window's default size until it shrinks to
+        // the card, so it is placed again once opened and whenever its size changes.
+        window.Opened += (_, _) => Follow();
+        window.SizeChanged += (_, _) => Follow();
         window.Show();
         Desktop.Current.KeepOnTop(window);
-        // Once shown, the window has real bounds and scaling, so this second placement uses its
-        // actual size.
         Follow();
 
         // Fades in and eases up into place, then fades out once its lifetime has passed.
