@@ -67,8 +67,16 @@ public sealed class SettingsView : Panel
         rows.Children.Clear();
         rows.Children.Add(new PremiumHero(PetName.Current, null!));
         rows.Children.Add(new PixelRule());
-        rows.Children.Add(new SettingsRow("Name", PetName.Current, false,
-            new PixelLabelButton("Rename", PixelButtonKind.Secondary, 2, null, PetNamePrompt.ShowRename)));
+        // The name with its rename button, and below them the owned critters to switch to.
+        var progress = GameProgress.Shared;
+        var critter = new StackPanel { Spacing = 8 };
+        critter.Children.Add(new PixelLabelButton("Rename", PixelButtonKind.Secondary, 2, null, PetNamePrompt.ShowRename)
+        {
+            HorizontalAlignment = HorizontalAlignment.Left,
+        });
+        critter.Children.Add(new CritterPicker(progress.OwnedSkins.Where(s => s.HasArt).ToList(), progress.ShownLook.Skin,
+            skin => { progress.Paint(skin); Dispatcher.Post(Build); }));
+        rows.Children.Add(new SettingsRow("Name", PetName.Current, true, critter));
         rows.Children.Add(Choice("Size", null, Enum.GetValues<BuddySize>(), s => PortKit.Capitalized(s.RawValue),
             settings.Size, s => settings.Size = s));
         rows.Children.Add(Switch("Idle quirks", "Little acts when left alone", () => settings.IdleAnimationsOn,
