@@ -329,7 +329,22 @@ public sealed partial class Win32Desktop : IDesktop
     }
 
     /// <summary>A FenneFen client running on Windows of any provisioned version.</summary>
-    public static IDesktop Create() => new Win32Desktop();
+    public static unsafe IDesktop Create()
+    {
+        var desktop = new Win32Desktop();
+        lock (resumeListeners)
+        {
+            resumeListeners.Add(desktop);
+            if (resumeParameters == null)
+            {
+                // Kept for the life of the process: the system reads it on every power event.
+                resumeParameters = (DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS*)NativeMemory.AllocZeroed((nuint)sizeof(DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS));
+                resumeParameters->Callback = &OnPower;
+                PowerRegisterSuspendResumeNotification(DEVICE_NOTIFY_CALLBACK, (IntPtr)resumeParameters, out _);
+            }
+        }
+        return desktop;
+    }
 
     public bool IsWindows => true;
 
