@@ -24,6 +24,11 @@ public static class Arcade
     /// </summary>
     private static AxoPalette lastTheme = AxoPalette.Axo;
 
+    /// <summary>
+    /// Holds the theme variant last read successfully, for reads that cannot reach it.
+    /// </summary>
+    private static bool lastDark;
+
     public static readonly Color Gold = ColorExtensions.Hex(0xE9B23A);
 
     /// <summary>
@@ -61,8 +66,8 @@ public static class Arcade
         Color Scrim);
 
     /// <summary>
-    /// Reports light mode when there is no running application or when reading the variant throws
-    /// InvalidOperationException.
+    /// Reports light mode when there is no running application, and the last variant read when
+    /// reading the variant throws InvalidOperationException.
     /// </summary>
     public static bool IsDark
     {
@@ -70,8 +75,8 @@ public static class Arcade
         {
             Application? application = Application.Current;
             if (application is null) return false;
-            try { return application.ActualThemeVariant == ThemeVariant.Dark; }
-            catch (InvalidOperationException) { return false; }
+            try { return lastDark = application.ActualThemeVariant == ThemeVariant.Dark; }
+            catch (InvalidOperationException) { return lastDark; }
         }
     }
 
