@@ -739,6 +739,7 @@ public sealed partial class BuddyEngine : Observable
         if (isFlying) return BuddyMode.Thrown;
         // Hurt and Dropped sit above the playful and annoyed modes, so a bonk or landing
         // interrupts them.
+        if (now - hurtTime < ImpactDuration) return BuddyMode.Impact;
         if (now - hurtTime < HurtDuration) return BuddyMode.Hurt;
         if (now - dropTime < 0.65) return BuddyMode.Dropped;
         if (now - spinTime < SpinDuration) return BuddyMode.Spinning;
@@ -1622,7 +1623,7 @@ public sealed partial class BuddyEngine : Observable
             case AnnoyMove.TapFoot:
             {
                 // He looks down for the first 0.45 s of every 1.2 s.
-                pose.LookY = e % 1.2 < 0.45 ? -1 : 0;
+                pose.LookY = e % 1.2 < 0.45 ? 1 : 0;
                 // Only the positive half of the sine counts as a tap, so the foot rests between
                 // taps.
                 var tap = Math.Max(0, Math.Sin(e * Math.PI * 3.2));

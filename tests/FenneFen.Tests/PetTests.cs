@@ -27,6 +27,9 @@ public class PetTests
         engine.Spin();
         Assert.Equal(BuddyMode.Spinning, engine.Frame.Mode);
         engine.HitWall(WallSide.Left);
+        Assert.Equal(BuddyMode.Impact, engine.Frame.Mode);
+        Thread.Sleep(300);
+        engine.Tick();
         Assert.Equal(BuddyMode.Hurt, engine.Frame.Mode);
         Assert.Equal(WallSide.Left, engine.Frame.HurtSide);
     }
