@@ -76,7 +76,7 @@ public readonly record struct BuddyLayout(double Cell)
     public Rect HitRect => new(SidePad + Cell, BottomPad, Cell * 16, Cell * 13);
 
     /// <summary>The head, inside the click target.</summary>
-    public Rect HeadRect => new(SidePad + Cell * 2, BottomPad + Cell * 6, Cell * 14, Cell * 10);
+    public Rect HeadRect => new(SidePad + Cell * 2, BottomPad + Cell * 6, Cell * 14, Cell * 7);
 
     /// <summary>Where the buddy may go.</summary>
     public Rect ClampRect => new(SidePad + Cell, BottomPad - 2, Cell * 16, 2 + Cell * 13);
