@@ -477,7 +477,7 @@ public static class BuddySprite
         if (occupations.Count == 0) return cells;
 
         // Dark accessory pixels get a one-pixel rim wherever neither the body nor any gear is drawn.
-        var bodyAndGear = new HashSet<int>(cells.Select(c => c.Y * Columns + c.X));
+        var bodyAndGear = new HashSet<int>(cells.Where(c => c.X >= 0 && c.X < Columns).Select(c => c.Y * Columns + c.X));
         // Cells are keyed as y * Columns + x. Rim x is kept within 0–17 below, so each rim
         // position gets its own key even for rows above the grid.
         bodyAndGear.UnionWith(Cells(pose, skinSpecies).Select(c => c.Y * Columns + c.X));
