@@ -83,7 +83,7 @@ public sealed class CapsuleBannerArt : PixelControl
         // Halving, rounding and doubling snaps to even pixels: with inner.X 2, width 94 and nx 0.5
         // the value is 49, 24.5 rounds to 25, and x becomes 50.
         Point At(double nx, double ny) =>
-            new Point(Round(inner.X + inner.Width * nx / 2) * 2, Round(inner.Y + inner.Height * ny / 2) * 2);
+            new Point(Round((inner.X + inner.Width * nx) / 2) * 2, Round((inner.Y + inner.Height * ny) / 2) * 2);
 
         // Sky: solid bands.
         var bands = new[] { 0.34, 0.56, 0.74 };
@@ -91,7 +91,7 @@ public sealed class CapsuleBannerArt : PixelControl
         // part, leaving three stripes of Night[1] to Night[3] under the Night[0] frame fill.
         for (var i = 0; i < bands.Length; i++)
         {
-            var top = Round(inner.Y + inner.Height * bands[i] / 2) * 2;
+            var top = Round((inner.Y + inner.Height * bands[i]) / 2) * 2;
             Fill(inner.X, top, inner.Width, inner.Bottom - top, CapsuleInk.Night[i + 1]);
         }
 
