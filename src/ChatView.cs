@@ -104,7 +104,7 @@ public sealed class ChatView : Panel
     /// </summary>
     private Control? emptyState;
     /// <summary>
-    /// Replaced only when the hidden-message count changes; null while nothing is hidden.
+    /// Replaced when the hidden-message count or the theme changes; null while nothing is hidden.
     /// </summary>
     private EarlierMessagesButton? earlierButton;
     /// <summary>
@@ -266,6 +266,7 @@ public sealed class ChatView : Panel
         builtVariant = Application.Current?.ActualThemeVariant;
         theme = new ChatTheme(GameProgress.Shared.ShownLook);
         rows.Clear();
+        earlierButton = null;
         emptyState = null;
         headerKey = null;
         RebuildAll();
@@ -767,7 +768,7 @@ public sealed class ChatView : Panel
         if (model.HiddenCount > 0)
         {
             var count = model.HiddenCount;
-            // Rebuilt only when the count changes, so the same control stays in the list
+            // Rebuilt only when the count changes or the cache was cleared, so the same control stays in the list
             // otherwise.
             if (earlierButton?.Count != count)
                 earlierButton = new EarlierMessagesButton(count, theme!, model.ShowEarlier);
