@@ -60,7 +60,7 @@ public sealed class DanceOffBoard : PixelControl
         double width = DeskPx.Snap(session.LaneWidth * 4 + cell * 4, 2);
         var stage = new Rect(
             DeskPx.Snap(session.ColumnCenterX - width / 2, 2), DeskPx.Snap(session.SpawnY - cell * 4, 2),
-            width, DeskPx.Snap(session.HitY - session.SpawnY + session.LaneWidth, 2));
+            width, DeskPx.Snap(session.HitY - session.SpawnY + session.LaneWidth + cell * 4, 2));
         bool beat = session.Phase == GamePhase.Playing && session.BeatPhase < 0.15;
         var ground = Arcade.Theme.Ground;
         PixelDrawing.DrawPixelBox(context, stage, 2,
