@@ -85,7 +85,7 @@ public sealed class FetchBoard : PixelControl
         PixelPaint.FillRect(context, track, Arcade.Outline.Opacity(0.55));
         // The inner fill is inset 2 units on the left, right and top, and its width is clamped so
         // a track under 4 units wide gives zero rather than a negative width.
-        PixelPaint.FillRect(context, new Rect(track.X + 2, track.Y + 2, Math.Max(0, track.Width - 4), track.Height), Arcade.PaperDeep);
+        PixelPaint.FillRect(context, new Rect(track.X + 2, track.Y + 2, Math.Max(0, track.Width - 4), track.Height - 2), Arcade.PaperDeep);
 
         if (session.Landing is { } touch)
         {
