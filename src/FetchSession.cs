@@ -687,7 +687,7 @@ public sealed class FetchSession : GameSession
         Popups.Add(new Popup(note, new Point(
             Math.Min(Math.Max(Ball.X, PixelFont.Width(note) * 1.5 + 20), Arena.Width - PixelFont.Width(note) * 1.5 - 20),
             popupY)
-            , Elapsed, airCatch || cell * (int)Cell > (int)(Arena.Width * 0.75)));
+            , Elapsed, airCatch || Travel > Arena.Width * 0.75));
 
         if (note2 != null)
         {
