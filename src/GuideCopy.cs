@@ -117,7 +117,7 @@ public static class GuideCopy
     /// isn't in it: announcing "3/17" every step lasts longer than the sentence.
     public static string? Spoken(GuideStep step, string petName) =>
         step == GuideStep.Offer ? null
-        : string.Join(". ", new[] { Title(step, petName), Line(step), Note(step) }
+        : string.Join(". ", new[] { Title(step, petName), Line(step).TrimEnd('.'), Note(step) }
             .OfType<string>());
 
     /// What the two buttons say.
