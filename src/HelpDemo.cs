@@ -254,7 +254,7 @@ public sealed class HelpDemo
                     var dx = mark.X - HelpLayout.Head(Offset).X;
                     // A 12 px dead zone either side of the head keeps the gaze from flickering
                     // when the cursor is nearly overhead.
-                    Engine.Watch(dx > 12 ? 1 : dx < -12 ? -1 : 0, 1);
+                    if (current < 3.2) Engine.Watch(dx > 12 ? 1 : dx < -12 ? -1 : 0, 1);
                     if (At(3.2)) Engine.Watch(null, 0);
                 }
                 else
