@@ -94,6 +94,8 @@ public static class InlineMarkdown
                 // never a backtick and the search cannot match the opener itself.
                 int run = Run(text, i, '`');
                 int close = text.IndexOf(new string('`', run), i + run, StringComparison.Ordinal);
+                while (close > 0 && Run(text, close, '`') != run)
+                    close = text.IndexOf(new string('`', run), close + Run(text, close, '`'), StringComparison.Ordinal);
                 // With no closing run, the backtick matches no other rule and is appended as a
                 // literal character.
                 if (close > 0)
