@@ -49,6 +49,7 @@ public sealed class InputMonitor : Observable
 
     private bool returnKeyReady;
     private bool started;
+    private bool localKeyHooked;
 
     public bool ReturnKeyReady
     {
@@ -68,7 +69,11 @@ public sealed class InputMonitor : Observable
         if (started) return;
         started = true;
         // Tunnel routing lets this see Escape before the focused control does.
-        InputElement.KeyDownEvent.AddClassHandler<TopLevel>(HandleLocalKey, RoutingStrategies.Tunnel);
+        if (!localKeyHooked)
+        {
+            InputElement.KeyDownEvent.AddClassHandler<TopLevel>(HandleLocalKey, RoutingStrategies.Tunnel);
+            localKeyHooked = true;
+        }
         Desktop.Current.GlobalKeyDown += HandleKey;
         // When the platform cannot watch keys, this stays false and the notice below explains it.
         ReturnKeyReady = Desktop.Current.StartKeyWatch();
