@@ -522,7 +522,7 @@ public static class MoodLayer
     /// growth window closes.
     /// </summary>
     public static bool SadBeatEffectShows(MoodContext c, double beat) =>
-        c.Mode == BuddyMode.Idle && !c.ReduceMotion && c.Strength >= 0.35 && beat > 0.95;
+        c.Mode == BuddyMode.Idle && !c.ReduceMotion && c.Strength >= 0.35 && beat > 0.1 && beat < 0.95;
 
     /// <summary>
     /// At s = 0.5 the factor is 0.8.
