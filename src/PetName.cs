@@ -51,8 +51,10 @@ public static class PetName
         // Example: "  Sir   Reginald  Fluffington " joins to "Sir Reginald Fluffington", and if
         // the pixel font keeps those letters the 14-character cap gives "Sir Reginald F"; the trim
         // drops a space left at the cut.
-        var words = raw.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-        string line = string.Concat(PixelFont.Characters(string.Join(" ", words)).Take(MaxLength)).Trim(' ');
+        var words = raw.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+            .Select(w => string.Concat(PixelFont.Characters(w)))
+            .Where(w => w.Length > 0);
+        string line = string.Concat(string.Join(" ", words).Take(MaxLength)).Trim(' ');
         return line.Length == 0 ? null : line;
     }
 }
