@@ -166,8 +166,8 @@ internal static class PixelKit
         {
             // t runs from 0 at the first band to 1 at the last. A single band uses the top colour.
             var t = count > 1 ? (double)i / (count - 1) : 0;
-            var y = rect.Top + i * band;
-            var height = i == count - 1 ? rect.Bottom - y : band;
+            var y = Math.Min(rect.Top + i * band, rect.Bottom);
+            var height = i == count - 1 ? rect.Bottom - y : Math.Min(band, rect.Bottom - y);
             context.Fill(new Rect(rect.Left, y, rect.Width, height), Mix(top, bottom, t));
         }
     }
