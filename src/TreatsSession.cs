@@ -550,6 +550,10 @@ public sealed class TreatsSession : GameSession
                 Sparkle(new Point(item.X, item.Y), 18);
                 break;
             default:
+                if (endAt is { })
+                {
+                    return;
+                }
                 var kind = item.Kind;
                 var value = Value(kind.Treat);
                 Caught += 1;

@@ -211,10 +211,12 @@ public class ArcadeRuleTests
         Assert.Equal(1, session.Caught);
         session.Items.Clear();
         session.AddItem(new TreatsSession.Item(session.BuddyX, slot - 1, 200, 0, 0, new TreatsSession.Kind(TreatsSession.KindTag.Bomb)));
+        session.AddItem(new TreatsSession.Item(session.BuddyX, slot - 1, 200, 0, 0, new TreatsSession.Kind(TreatsSession.KindTag.Treat, Treat.Fish)));
         session.Elapsed += 0.02;
         session.Update(0.02);
         Assert.Equal(0, session.Lives);
         Assert.True(session.IsOver);
+        Assert.Equal(TreatsSession.Value(Treat.Fish), session.Score);
         Assert.True(StepUntil(session, () => session.Phase == GamePhase.Over, 2));
     }
 
