@@ -91,10 +91,10 @@ public sealed class AsteroidsBoard : PixelControl
 			// Colors step evenly from the top color at index 0 to the bottom color at index
 			// count−1; a single band uses the top color.
 			var amount = count > 1 ? index / (double)(count - 1) : 0;
-			var y = rect.Top + index * band;
+			var y = Math.Min(rect.Top + index * band, rect.Bottom);
 			// The last band runs to the rectangle's bottom and absorbs whatever the rounding left
 			// over.
-			var height = index == count - 1 ? rect.Bottom - y : band;
+			var height = index == count - 1 ? rect.Bottom - y : Math.Min(band, rect.Bottom - y);
 			context.FillRectangle(PixelPaint.Brush(Mix(top, bottom, amount)),
 				new Rect(rect.Left, y, rect.Width, height), 0);
 		}

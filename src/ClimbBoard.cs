@@ -432,8 +432,8 @@ public sealed class ClimbBoard : PixelControl
         for (int i = 0; i < count; i++)
         {
             double t = count > 1 ? (double)i / (count - 1) : 0;
-            double y = rect.Top + i * band;
-            double height = i == count - 1 ? rect.Bottom - y : band;
+            double y = Math.Min(rect.Top + i * band, rect.Bottom);
+            double height = i == count - 1 ? rect.Bottom - y : Math.Min(band, rect.Bottom - y);
             context.FillRectangle(PixelPaint.Brush(Mix(top, bottom, t)), new Rect(rect.Left, y, rect.Width, height));
         }
     }

@@ -111,8 +111,8 @@ namespace FenneFen
                 // t runs from 0 for the first band to 1 for the last. A single band takes the top
                 // colour.
                 double t = count > 1 ? (double)index / (count - 1) : 0;
-                double y = rect.Y + index * height;
-                double rectHeight = index == count - 1 ? rect.Bottom - y : height;
+                double y = Math.Min(rect.Y + index * height, rect.Bottom);
+                double rectHeight = index == count - 1 ? rect.Bottom - y : Math.Min(height, rect.Bottom - y);
                 context.FillRectangle(PixelPaint.Brush(SceneMix(top, bottom, t)),
                     new Rect(rect.X, y, rect.Width, rectHeight));
             }
