@@ -68,16 +68,16 @@ public sealed class AchievementsPanel : HubPanel
         dock.Children.Add(headerHost);
         DockPanel.SetDock(nextHost, Dock.Top);
         dock.Children.Add(nextHost);
-        var rule1 = new PixelRule { Margin = new Thickness(22, 0) };
-        DockPanel.SetDock(rule1, Dock.Top);
-        dock.Children.Add(rule1);
+        var topRule = new PixelRule { Margin = new Thickness(22, 0) };
+        DockPanel.SetDock(topRule, Dock.Top);
+        dock.Children.Add(topRule);
         // Close the panel with the strip rather than leaving the scroll's
         // corner edging in on its own.
         DockPanel.SetDock(stripHost, Dock.Bottom);
         dock.Children.Add(stripHost);
-        var rule2 = new PixelRule { Margin = new Thickness(22, 0) };
-        DockPanel.SetDock(rule2, Dock.Bottom);
-        dock.Children.Add(rule2);
+        var bottomRule = new PixelRule { Margin = new Thickness(22, 0) };
+        DockPanel.SetDock(bottomRule, Dock.Bottom);
+        dock.Children.Add(bottomRule);
         // Added last so it takes the remaining space between the top and bottom docked children.
         dock.Children.Add(HubKit.Scroller(sections));
         Children.Add(dock);

@@ -442,7 +442,7 @@ public static class BuddySprite
 
         var palette = look.Skin.Palette;
         var cells = new List<AccessoryCell>();
-        var occupations = new List<(int X, int Y)>();
+        var darkCells = new List<(int X, int Y)>();
         foreach (var (slot, (art, x, anchor, offset)) in outfits)
         {
             // Face-slot pieces are skipped when the eyes are hidden.
@@ -469,20 +469,20 @@ public static class BuddySprite
                     // code skips ahead, gets no rim either.
                     cells.Add(new(x + i + col, y0 + r, color));
                     if (OutfitExtensions.DarkKeys.Contains(key))
-                        occupations.Add((x + i + col, y0 + r));
+                        darkCells.Add((x + i + col, y0 + r));
                 }
         }
 
         // Only dark keys are recorded for the rim, so a piece without any gets none.
-        if (occupations.Count == 0) return cells;
+        if (darkCells.Count == 0) return cells;
 
         // Dark accessory pixels get a one-pixel rim wherever neither the body nor any gear is drawn.
         var bodyAndGear = new HashSet<int>(cells.Where(c => c.X >= 0 && c.X < Columns).Select(c => c.Y * Columns + c.X));
         // Cells are keyed as y * Columns + x. Rim x is kept within 0–17 below, so each rim
         // position gets its own key even for rows above the grid.
         bodyAndGear.UnionWith(Cells(pose, skinSpecies).Select(c => c.Y * Columns + c.X));
-        var metres = new List<AccessoryCell>();
-        foreach (var (bx, by) in occupations)
+        var rim = new List<AccessoryCell>();
+        foreach (var (bx, by) in darkCells)
             foreach (var (dx, dy) in RimSteps)
             {
                 var x = bx + dx;
@@ -492,11 +492,11 @@ public static class BuddySprite
                 // Add returns false for a spot already taken by the body, by gear or by an earlier
                 // rim cell, so overlapping rims are added once.
                 if (!bodyAndGear.Add(y*Columns + x)) continue;
-                metres.Add(new(x, y, OutfitExtensions.DarkRim));
+                rim.Add(new(x, y, OutfitExtensions.DarkRim));
             }
         // Rim cells are listed before the accessory cells, so drawing in list order paints them
         // first.
-        return metres.Concat(cells).ToList();
+        return rim.Concat(cells).ToList();
     }
 
     /// <summary>The four orthogonal steps the dark rim takes out from each dark accessory pixel.</summary>

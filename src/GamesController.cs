@@ -590,7 +590,7 @@ public sealed class GamesController
             {
                 // The icon reflects the unlock state when the menu was built. The click checks the
                 // live state.
-                var open2 = game.IsUnlocked;
+                var unlocked = game.IsUnlocked;
                 var item = new NativeMenuItem(game.Title);
                 var chosen = game;
                 item.Click += (_, _) =>
@@ -598,7 +598,7 @@ public sealed class GamesController
                     if (chosen.IsUnlocked) Launch(chosen);
                     else ShowUpgrade();
                 };
-                if (!open2) item.Icon = MenuLock.Bitmap;
+                if (!unlocked) item.Icon = MenuLock.Bitmap;
                 menu.Items.Add(item);
             }
         }

@@ -465,8 +465,8 @@ internal sealed partial class GoodnightBoard : PixelControl
             // Every seventh star (indexes 0, 7, …, 56, nine in all) is drawn 4 px wide instead of
             // 2.
             var big = index % 7 == 0;
-            var size2 = big ? 4.0 : 2;
-            small[stepIndex].Add(new Rect(star.X, star.Y, size2, size2));
+            var starSize = big ? 4.0 : 2;
+            small[stepIndex].Add(new Rect(star.X, star.Y, starSize, starSize));
 
             // A big star at full brightness gets a plus-sign flash around it.
             if (big && stepIndex == 2)

@@ -408,12 +408,12 @@ public sealed class HideSeekSession : GameSession
         var artwork = BuddySprite.SizeFor(cell);
         // Pictures all use the same page cell, and this peek in pixels is shared by the over and
         // beside spots.
-        var reach2 = Peek * cell;
+        var peekPixels = Peek * cell;
         foreach (var box in scanned.Objects)
         {
             // Peeks over only when the box is at least as tall as the part of the pet it has to
             // hide.
-            if (box.Height >= artwork.Height - body.top * cell - reach2) PeekOver(box, cell);
+            if (box.Height >= artwork.Height - body.top * cell - peekPixels) PeekOver(box, cell);
 
             // Beside a picture tall enough for it, peeking round its left or right edge.
             if (box.Height < artwork.Height + cell * 2 || box.Width < artwork.Width) continue;
@@ -422,18 +422,18 @@ public sealed class HideSeekSession : GameSession
             var py = random.Range(box.Top + artwork.Height / 2 + cell, box.Bottom - artwork.Height / 2 - cell);
             if (py - artwork.Height / 2 <= ceiling) continue;
 
-            var hitL = new Rect(box.Left - reach2, py - artwork.Height / 2, reach2, artwork.Height);
-            // Left edge of the artwork, placed so the body's leftmost column sits reach2 left of
+            var hitL = new Rect(box.Left - peekPixels, py - artwork.Height / 2, peekPixels, artwork.Height);
+            // Left edge of the artwork, placed so the body's leftmost column sits peekPixels left of
             // the box; it must stay on screen.
-            var walkX = box.Left - body.left * cell - reach2;
+            var walkX = box.Left - body.left * cell - peekPixels;
             if (walkX > 0 && Clear(hitL, box))
                 result.Add(new Spot(new Point(walkX + artwork.Width / 2, py), Edge.Left, box, -8, hitL, cell,
                     new Point(box.Left - artwork.Width / 2 - cell, py), new()));
 
-            var hitR = new Rect(box.Right, py - artwork.Height / 2, reach2, artwork.Height);
+            var hitR = new Rect(box.Right, py - artwork.Height / 2, peekPixels, artwork.Height);
             // Mirror of the left case, with 17 taken as the artwork's last column; the right edge
             // must stay inside the arena.
-            var walkR = box.Right + (17 - body.right) * cell + reach2;
+            var walkR = box.Right + (17 - body.right) * cell + peekPixels;
             if (walkR < Arena.Width && Clear(hitR, box))
                 result.Add(new Spot(new Point(walkR - artwork.Width / 2, py), Edge.Right, box, 8, hitR, cell,
                     new Point(box.Right + artwork.Width / 2 + cell, py), new()));

@@ -51,7 +51,7 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
     {
         // Holds the last hovered value for the whole row. It starts as current and is shared by
         // every segment's handlers, not kept per segment.
-        T? current1 = current;
+        T? lastHovered = current;
         var row = new Avalonia.Controls.Primitives.UniformGrid { Rows = 1 };
         foreach (var item in tabs)
         {
@@ -71,11 +71,11 @@ public sealed class MenuSegments<T> : PixelPanelBox where T : struct, Enum
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                segment.PointerEntered += (_, __) => hovered(current1 = item);
+                segment.PointerEntered += (_, __) => hovered(lastHovered = item);
                 // Exit clears the shared value only if it still names this segment. If the pointer
                 // moves from A onto B and B's enter has already set it to B, leaving A reports B
                 // again instead of null.
-                segment.PointerExited += (_, __) => { if (current1 is T c && c.Equals(item)) current1 = null; hovered(current1); };
+                segment.PointerExited += (_, __) => { if (lastHovered is T c && c.Equals(item)) lastHovered = null; hovered(lastHovered); };
                 return segment;
             }
             row.Children.Add(Plain());

@@ -285,12 +285,12 @@ public sealed class Payments : Observable
         {
             settings.ForgetKeptChoices();
         }
-        var fresh2 = ApplyPurchases(fresh.Purchases);
+        var newlyGranted = ApplyPurchases(fresh.Purchases);
         FenneFen.WelcomeOffer.NoteEntitlement(fresh.WelcomeUsed, fresh.Tier);
         var gift = LaunchOffer.GrantPaidBlaze(fresh.Tier, fresh.FirstPaidAt);
         // The purchase sound plays at most once per Apply: when any add-on was newly granted, or
         // the tier went from unpaid (read into wasPaid before the change) to paid.
-        if (fresh2.Count > 0 || (!wasPaid && fresh.Tier.IsPaid))
+        if (newlyGranted.Count > 0 || (!wasPaid && fresh.Tier.IsPaid))
         {
             SoundPlayer.Shared.Play(GameSound.Buy);
         }

@@ -351,8 +351,8 @@ sealed partial class ScrambleArena : PixelControl
         {
             double extra = session.TimeLeft - 30;
             double extraFraction = extra / 30;
-            double width2 = Math.Floor(fill.Width * extraFraction / 4) * 4;
-            context.Fill(new Rect(fill.X, fill.Y + 2, width2, 4), Arcade.PaperDeep);
+            double stripeWidth = Math.Floor(fill.Width * extraFraction / 4) * 4;
+            context.Fill(new Rect(fill.X, fill.Y + 2, stripeWidth, 4), Arcade.PaperDeep);
         }
         Color timerInk = session.Sleepiness < 0.45 ? Night : Colors.White;
         // Ceiling, so 0.2 seconds left still reads 1s until time runs out.
