@@ -653,8 +653,8 @@ public sealed class FetchSession : GameSession
         // An air catch records where the ball would have landed. A ground pickup records where the
         // ball lies.
         if (Landing == null) { Landing = airCatch ? ProjectedLanding() : Ball.X; LandTime = Elapsed; }
-        int cell = (int)(Travel / Cell);
-        Longest = Math.Max(Longest, cell);
+        int feet = (int)(Travel / Cell);
+        Longest = Math.Max(Longest, feet);
 
         // Scores 40 points plus up to 260 in proportion to Travel over the width. With a width of
         // 1000 and Travel 500: 40 + 130 = 170, or 230 with the air bonus. Wall bounces can push
